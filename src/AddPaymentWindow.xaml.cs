@@ -27,7 +27,7 @@ public partial class AddPaymentWindow : Window
     /// Stays empty when customers.json is missing, blank or unreadable, so the search then finds
     /// nothing instead of failing.
     /// </summary>
-    private List<CustomerData> AllCustomers = [];
+    private List<CustomerInfo> AllCustomers = [];
     /// <summary>
     /// Kept in step with InvoiceCombo: combo index i (i &gt;= 1) maps to PendingBills[i - 1],
     /// because index 0 is the "Not linked to invoice" entry.
@@ -61,7 +61,7 @@ public partial class AddPaymentWindow : Window
             {
                 var json = File.ReadAllText(CustomersFile);
                 if (!string.IsNullOrWhiteSpace(json))
-                    AllCustomers = JsonSerializer.Deserialize<List<CustomerData>>(json) ?? [];
+                    AllCustomers = JsonSerializer.Deserialize<List<CustomerInfo>>(json) ?? [];
             }
             catch
             {

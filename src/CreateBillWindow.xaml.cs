@@ -23,8 +23,8 @@ namespace Bill_Book_Auto_Calculate
     public partial class CreateBillWindow : Window
     {
         private readonly ObservableCollection<BillItem> Items = new();
-        private readonly ObservableCollection<CustomerData> SavedCustomers = new();
-        private List<CustomerData> AllCustomers = new();
+        private readonly ObservableCollection<CustomerInfo> SavedCustomers = new();
+        private List<CustomerInfo> AllCustomers = new();
         private ObservableCollection<ProductItem> InventoryProducts = new();
         private List<ProductItem> AllProducts = new();
 
@@ -625,16 +625,16 @@ namespace Bill_Book_Auto_Calculate
                 try
                 {
                     string json = File.ReadAllText(CustomersFile);
-                    AllCustomers = JsonSerializer.Deserialize<List<CustomerData>>(json) ?? new List<CustomerData>();
+                    AllCustomers = JsonSerializer.Deserialize<List<CustomerInfo>>(json) ?? new List<CustomerInfo>();
                 }
                 catch
                 {
-                    AllCustomers = new List<CustomerData>();
+                    AllCustomers = new List<CustomerInfo>();
                 }
             }
 
             SavedCustomers.Clear();
-            foreach (CustomerData customer in AllCustomers)
+            foreach (CustomerInfo customer in AllCustomers)
             {
                 SavedCustomers.Add(customer);
             }
@@ -676,7 +676,7 @@ namespace Bill_Book_Auto_Calculate
 
                     if (existing == null)
                     {
-                        var newCustomer = new CustomerData
+                        var newCustomer = new CustomerInfo
                         {
                             Name = oc.Name,
                             Phone = oc.Phone ?? "",
@@ -785,7 +785,7 @@ namespace Bill_Book_Auto_Calculate
 
         private void CustomerList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (CustomerList.SelectedItem is CustomerData selectedCustomer)
+            if (CustomerList.SelectedItem is CustomerInfo selectedCustomer)
             {
                 CustomerName.Text = selectedCustomer.Name;
                 CustomerPhone.Text = selectedCustomer.Phone;
@@ -1052,6 +1052,16 @@ namespace Bill_Book_Auto_Calculate
             e.Handled = true;
         }
 
+        /// <summary>
+        /// Walks up the visual tree from child to the nearest T, or null.
+        /// </summary>
+        private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+        {
+            while (child != null && child is not T)
+                child = VisualTreeHelper.GetParent(child);
+            return child as T;
+        }
+
         private void AddItem_Click(object sender, RoutedEventArgs e)
         {
             Items.Add(new BillItem
@@ -1143,7 +1153,7 @@ namespace Bill_Book_Auto_Calculate
             }
             else
             {
-                AllCustomers.Add(new CustomerData
+                AllCustomers.Add(new CustomerInfo
                 {
                     Name = name,
                     Phone = phone,

@@ -260,7 +260,7 @@ namespace Bill_Book_Auto_Calculate
             {
                 l.Gfx.DrawRectangle(Brush(accent), x, y, w, 38);
                 l.Gfx.DrawString(title, l.Heading, XBrushes.White, x + 10, y + 24);
-                l.Gfx.DrawString("INVOICE", l.Small, XBrushes.White, new XRect(x + w - 120, y + 9, 110, 18), XStringFormats.TopRight);
+                l.Gfx.DrawString("Invoice No. " + Safe(billNo, "—"), l.Small, XBrushes.White, new XRect(x + w - 120, y + 9, 110, 18), XStringFormats.TopRight);
                 y += 47;
             }
             else if (templateId == 4)

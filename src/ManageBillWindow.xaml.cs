@@ -1004,9 +1004,8 @@ namespace Bill_Book_Auto_Calculate
                 // values on this device.
                 File.WriteAllText(vm.FilePath, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
 
-                // deleteLocalAfterSave is false here, so the local copy is kept even when the
-                // upload succeeds.
-                bool uploaded = await CloudSyncService.SaveOrUpdateBillOnlineAsync(data, deleteLocalAfterSave: false);
+                // A local-only invoice is created online; the local copy is kept either way.
+                bool uploaded = await CloudSyncService.SaveOrUpdateBillOnlineAsync(data, isEdit: false);
                 if (!uploaded)
                 {
                     MessageBox.Show(
@@ -1074,7 +1073,7 @@ namespace Bill_Book_Auto_Calculate
                 // The upload runs in the background and is not awaited, so its result is not shown
                 // here and the reload that follows may happen before it finishes.
                 if (CloudSyncService.IsOnlineEnabled())
-                    _ = Task.Run(async () => await CloudSyncService.SaveOrUpdateBillOnlineAsync(data, deleteLocalAfterSave: true));
+                    _ = Task.Run(async () => await CloudSyncService.SaveOrUpdateBillOnlineAsync(data, isEdit: true));
             }
             catch (Exception ex)
             {

@@ -478,7 +478,7 @@ namespace Bill_Book_Auto_Calculate
                 InvoicePdfGenerator.GenerateA4(tempFile, _business, bill.BillNumber, bill.BillDate,
                     bill.CustomerName, bill.CustomerPhone, bill.CustomerAddress,
                     bill.Items, bill.SubTotal, bill.Tax, bill.Discount,
-                    bill.GrandTotal, bill.PaidAmount);
+                    bill.GrandTotal, bill.PaidAmount, 1);
                 // UseShellExecute opens the PDF in whatever program the system associates with
                 // .pdf.
                 Process.Start(new ProcessStartInfo { FileName = tempFile, UseShellExecute = true });

@@ -103,9 +103,9 @@ public partial class PosBilling : Window
     private string PosSettingsFile => Path.Combine(_appData, "pos_settings.json");
     private readonly string _appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BillBook");
     private readonly ObservableCollection<PosCartLine> _cart = [];
-    private readonly ObservableCollection<PosProduct> _visibleProducts = [];
-    private List<PosProduct> _allProducts = [];
-    private List<CustomerData> _allCustomers = [];
+    private readonly ObservableCollection<ProductItem> _visibleProducts = [];
+    private List<ProductItem> _allProducts = [];
+    private List<CustomerInfo> _allCustomers = [];
     private BusinessData _business = new();
     private PosPreferences _prefs = new();
     private bool _loading = true;
@@ -447,7 +447,7 @@ public partial class PosBilling : Window
         try
         {
             _allProducts = File.Exists(InventoryFile)
-                ? JsonSerializer.Deserialize<List<PosProduct>>(File.ReadAllText(InventoryFile), _jsonOptions) ?? []
+                ? JsonSerializer.Deserialize<List<ProductItem>>(File.ReadAllText(InventoryFile), _jsonOptions) ?? []
                 : [];
         }
         catch (Exception ex)
@@ -463,7 +463,7 @@ public partial class PosBilling : Window
         try
         {
             _allCustomers = File.Exists(CustomersFile)
-                ? JsonSerializer.Deserialize<List<CustomerData>>(File.ReadAllText(CustomersFile), _jsonOptions) ?? []
+                ? JsonSerializer.Deserialize<List<CustomerInfo>>(File.ReadAllText(CustomersFile), _jsonOptions) ?? []
                 : [];
         }
         catch
@@ -635,7 +635,7 @@ public partial class PosBilling : Window
             }
             _fastKeystrokeCount = 0;
 
-            PosProduct? exactMatch = null;
+            ProductItem? exactMatch = null;
             if (!string.IsNullOrWhiteSpace(query))
             {
                 // On Enter, barcode is tried before SKU and SKU before item code. A code that
@@ -646,7 +646,7 @@ public partial class PosBilling : Window
                     ?? _allProducts.FirstOrDefault(p => string.Equals(p.ItemCode, query, StringComparison.OrdinalIgnoreCase));
             }
 
-            var selectedProduct = ProductsList.SelectedItem as PosProduct
+            var selectedProduct = ProductsList.SelectedItem as ProductItem
                 ?? _visibleProducts.FirstOrDefault();
 
             var productToAdd = exactMatch ?? selectedProduct;
@@ -667,7 +667,7 @@ public partial class PosBilling : Window
 
     private void ProductDropdownItem_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        if ((sender as FrameworkElement)?.DataContext is PosProduct product)
+        if ((sender as FrameworkElement)?.DataContext is ProductItem product)
         {
             AddProduct(product);
             ProductSearchBox.Clear();
@@ -680,7 +680,7 @@ public partial class PosBilling : Window
     private void AddSearchResult_Click(object sender, RoutedEventArgs e)
     {
         string query = (ProductSearchBox.Text ?? "").Trim();
-        PosProduct? exactMatch = null;
+        ProductItem? exactMatch = null;
         if (!string.IsNullOrWhiteSpace(query))
         {
             // The Add button also matches on the full item name. It takes the first product
@@ -692,7 +692,7 @@ public partial class PosBilling : Window
                 string.Equals(p.Name, query, StringComparison.OrdinalIgnoreCase));
         }
 
-        var result = exactMatch ?? ProductsList.SelectedItem as PosProduct ?? _visibleProducts.FirstOrDefault();
+        var result = exactMatch ?? ProductsList.SelectedItem as ProductItem ?? _visibleProducts.FirstOrDefault();
         if (result == null)
         {
             OpenSearchDropdown();
@@ -707,7 +707,7 @@ public partial class PosBilling : Window
         ProductSearchBox.Focus();
     }
 
-    private void AddProduct(PosProduct? product)
+    private void AddProduct(ProductItem? product)
     {
         if (product == null) return;
         // Matches on product id when both ids are set, and by name when either is blank. Scanning
@@ -990,7 +990,7 @@ public partial class PosBilling : Window
 
     private void CustomerModalList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (CustomerModalList.SelectedItem is CustomerData selected)
+        if (CustomerModalList.SelectedItem is CustomerInfo selected)
         {
             CustomerNameBox.Text = string.IsNullOrWhiteSpace(selected.Name) ? "Cash Sale" : selected.Name.Trim();
             CustomerPhoneBox.Text = selected.Phone ?? "";
@@ -1026,7 +1026,7 @@ public partial class PosBilling : Window
             }
             else
             {
-                _allCustomers.Add(new CustomerData { Name = name, Phone = phone, Address = address });
+                _allCustomers.Add(new CustomerInfo { Name = name, Phone = phone, Address = address });
             }
             SaveCustomers();
         }
@@ -1589,7 +1589,7 @@ public partial class PosBilling : Window
     }
 
     /// <summary>
-    /// Rewrites inventory.json row by row as raw JSON so that fields PosProduct does not model are
+    /// Rewrites inventory.json row by row as raw JSON so that fields ProductItem does not model are
     /// kept. Stock is cut by the rounded-up quantity and never goes below 0.
     /// </summary>
     private void UpdateInventoryStock(List<PosCartLine> lines)
