@@ -19,10 +19,13 @@ public partial class App : Application
 
     public App()
     {
-        // An existing resolver is left in place. PdfSharp needs one set before it renders any
-        // text.
+        // An existing resolver is left in place. PdfSharp needs both set once, before it renders
+        // any text: "Segoe UI" (invoices, ledger, bills) resolves through FontResolver, and every
+        // other family, such as the Reports PDF's "Arial", falls back to WindowsArialFontResolver.
         if (GlobalFontSettings.FontResolver == null)
             GlobalFontSettings.FontResolver = new FontResolver();
+        if (GlobalFontSettings.FallbackFontResolver == null)
+            GlobalFontSettings.FallbackFontResolver = new WindowsArialFontResolver();
     }
 
     protected override void OnStartup(StartupEventArgs e)
@@ -63,6 +66,7 @@ public partial class App : Application
             if (mode == null || string.IsNullOrWhiteSpace(mode.Mode))
                 return true;
 
+            AppMode.Current = mode.Mode;
             return mode.Mode.Equals("online", StringComparison.OrdinalIgnoreCase) ||
                    mode.Mode.Equals("offline", StringComparison.OrdinalIgnoreCase);
         }

@@ -616,6 +616,15 @@ namespace Bill_Book_Auto_Calculate
             }
         }
 
+        /// <summary>
+        /// Opens the phone scanner page served from this computer on the local Wi-Fi; its codes
+        /// come back through OnBarcodeScanned.
+        /// </summary>
+        private void OpenLocalWifiScanner_Click(object sender, RoutedEventArgs e)
+        {
+            new MobileScanWindow(this) { Owner = this }.Show();
+        }
+
         private void LoadCustomers()
         {
             Directory.CreateDirectory(AppDataFolder);

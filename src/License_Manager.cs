@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Windows.Media;
@@ -48,7 +49,10 @@ namespace Bill_Book_Auto_Calculate
         public decimal CreditIn => FlowType.Equals("Income", StringComparison.OrdinalIgnoreCase) ? Amount : 0;
         public decimal DebitOut => FlowType.Equals("Expense", StringComparison.OrdinalIgnoreCase) ? Amount : 0;
         public string FlowLabel => FlowType.Equals("Income", StringComparison.OrdinalIgnoreCase) ? "CREDIT (IN)" : "DEBIT (OUT)";
+        // The badge brushes are display only; System.Text.Json cannot write a Brush.
+        [JsonIgnore]
         public Brush BadgeBg => FlowType.Equals("Income", StringComparison.OrdinalIgnoreCase) ? new SolidColorBrush(Color.FromRgb(236, 253, 245)) : new SolidColorBrush(Color.FromRgb(254, 242, 242));
+        [JsonIgnore]
         public Brush BadgeColor => FlowType.Equals("Income", StringComparison.OrdinalIgnoreCase) ? new SolidColorBrush(Color.FromRgb(4, 120, 87)) : new SolidColorBrush(Color.FromRgb(220, 38, 38));
     }
 

@@ -158,6 +158,7 @@ public partial class MainWindow : Window
 
     private void SaveMode(string mode)
     {
+        AppMode.Current = mode;
         try
         {
             Directory.CreateDirectory(AppDataDirectory);

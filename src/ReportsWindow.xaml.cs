@@ -35,14 +35,6 @@ namespace Bill_Book_Auto_Calculate
         private readonly List<BillData> _allBills = new List<BillData>();
         private List<ReportInvoice> _view = new List<ReportInvoice>();
 
-        static ReportsWindow()
-        {
-            // PdfSharp resolves fonts through one global resolver, which must be set before the
-            // first XFont is created. The static constructor runs before any instance exists, so
-            // the PDF export can always rely on it.
-            PdfSharp.Fonts.GlobalFontSettings.FontResolver = new WindowsArialFontResolver();
-        }
-
         public ReportsWindow()
         {
             InitializeComponent();
