@@ -13,8 +13,9 @@ namespace Bill_Book_Auto_Calculate
 {
     public static class CloudSyncService
     {
-        private const string BaseUrl =
-            "https://billing-api.example/api/";
+        // BILLBOOK_SERVER (an origin such as http://127.0.0.1:5080) points the service elsewhere.
+        private static readonly string BaseUrl =
+            (Environment.GetEnvironmentVariable("BILLBOOK_SERVER") ?? "https://billing-api.example") + "/api/";
 
         // ── HttpClient (15 s timeout) ─────────────────────────────────────────
         private static readonly HttpClient _http = CreateHttpClient();

@@ -16,11 +16,12 @@ public partial class MainWindow : Window
     private static readonly string DataFile = Path.Combine(AppDataDirectory, "business.json");
     private static readonly string ModeFile = Path.Combine(AppDataDirectory, "mode.json");
 
-    // API Endpoints
-    private const string GetUserInfoUrl = "https://accounts.example/api/reg/get_user_info.php";
-    private const string LoginUrl = "https://accounts.example/api/reg/login.php";
-    private const string SignupUrl = "https://accounts.example/api/reg/signup.php";
-    private const string SaveProfileUrl = "https://accounts.example/save_business.php";
+    // API Endpoints; BILLBOOK_SERVER (an origin such as http://127.0.0.1:5080) replaces the host.
+    private static readonly string AccountsHost = Environment.GetEnvironmentVariable("BILLBOOK_SERVER") ?? "https://accounts.example";
+    private static readonly string GetUserInfoUrl = AccountsHost + "/api/reg/get_user_info.php";
+    private static readonly string LoginUrl = AccountsHost + "/api/reg/login.php";
+    private static readonly string SignupUrl = AccountsHost + "/api/reg/signup.php";
+    private static readonly string SaveProfileUrl = AccountsHost + "/save_business.php";
     
     // Shared HttpClient instance
     private static readonly HttpClient Http = CreateHttpClient();

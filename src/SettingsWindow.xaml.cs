@@ -17,6 +17,8 @@ namespace Bill_Book_Auto_Calculate
     public partial class SettingsWindow : Window
     {
         private string _currentRawLicenseKey = "";
+        // BILLBOOK_SERVER (an origin such as http://127.0.0.1:5080) replaces the service host.
+        private static readonly string ServiceHost = Environment.GetEnvironmentVariable("BILLBOOK_SERVER") ?? "https://billing-service.example";
 
         // =========================================================================
         // NATIVE NAVIGATION & INITIALIZATION
@@ -286,7 +288,7 @@ namespace Bill_Book_Auto_Calculate
                     "application/json");
 
                 using var response = await client.PostAsync(
-                    "https://billing-service.example/api/createbill/get_user_info.php",
+                    ServiceHost + "/api/createbill/get_user_info.php",
                     content);
 
                 string responseText = await response.Content.ReadAsStringAsync();
@@ -469,7 +471,7 @@ namespace Bill_Book_Auto_Calculate
                     currency = currencyCode,
                 };
 
-                string url = "https://billing-service.example/api/createbill/update_user_settings.php";
+                string url = ServiceHost + "/api/createbill/update_user_settings.php";
                 string json = JsonSerializer.Serialize(payload);
 
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
