@@ -11,7 +11,7 @@ public class InvoicePdfTests
 
     /// <summary>
     /// FontResolver reads segoeui.ttf from the Fonts folder ($HOME/.fonts here); a DejaVu file
-    /// stands in for it. The resolver is registered as App registers it.
+    /// stands in for it. The resolvers are registered as App registers them.
     /// </summary>
     private static void RegisterFonts()
     {
@@ -24,6 +24,8 @@ public class InvoicePdfTests
                 File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", target);
             if (GlobalFontSettings.FontResolver == null)
                 GlobalFontSettings.FontResolver = new FontResolver();
+            if (GlobalFontSettings.FallbackFontResolver == null)
+                GlobalFontSettings.FallbackFontResolver = new WindowsArialFontResolver();
         }
     }
 
