@@ -141,7 +141,7 @@ namespace Bill_Book_Auto_Calculate
             // The pause keeps the success message visible before this window closes.
             await System.Threading.Tasks.Task.Delay(1500);
 
-            var main = new MainWindow();
+            var main = new Dashboard();
             // The new window is made the application's main window before this one closes.
             Application.Current.MainWindow = main;
             main.Show();

@@ -96,6 +96,8 @@ namespace Bill_Book_Auto_Calculate
                     var mode = json?["Mode"]?.ToString() ?? json?["mode"]?.ToString();
                     if (string.Equals(mode, "online", StringComparison.OrdinalIgnoreCase))
                         return true;
+                    if (string.Equals(mode, "offline", StringComparison.OrdinalIgnoreCase))
+                        return false;
                 }
             }
             catch { /* best-effort */ }

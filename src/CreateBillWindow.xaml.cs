@@ -178,6 +178,7 @@ namespace Bill_Book_Auto_Calculate
         {
             _editBillFilePath = billFilePath;
             LoadBillForEdit(billFilePath);
+            Loaded += (_, _) => SafeUpdateTotal();
         }
 
         private void LogCrash(Exception ex)
@@ -970,7 +971,7 @@ namespace Bill_Book_Auto_Calculate
         private void SafeUpdateTotal()
         {
             // The totals are not computed before the window has loaded, so calls made from the
-            // constructor do nothing until then.
+            // constructor do nothing; a bill opened for edit computes them once it has loaded.
             if (!IsLoaded ||
                 SubtotalText == null ||
                 TotalText == null ||

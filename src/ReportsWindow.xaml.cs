@@ -581,6 +581,8 @@ namespace Bill_Book_Auto_Calculate
             string digits = new string((a.Phone ?? string.Empty).Where(char.IsDigit).ToArray());
             if (digits.Length < 7)
             { MessageBox.Show("This customer does not have a valid phone number saved.", "Customer reminder", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+            // A number of exactly ten digits gets India's 91 prefix, as Manage Bills' share does.
+            if (digits.Length == 10) digits = "91" + digits;
             // The message is percent-encoded because it becomes a query value. Spaces, "&" and "₹"
             // would otherwise break the link.
             string message = Uri.EscapeDataString($"Hello {a.Customer}, this is a reminder that invoice {a.BillNumber} has an outstanding balance of {Money(a.Balance)}. Please contact us if you have already paid. Thank you.");

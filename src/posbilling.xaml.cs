@@ -60,6 +60,7 @@ public partial class PosBilling : Window
         if (billToEdit == null || _activeSession == null) return;
 
         _activeSession.BillNumber = billToEdit.BillNumber;
+        _editBillNumber = billToEdit.BillNumber;
         BillNumberText.Text = $"Bill: {billToEdit.BillNumber}";
         CustomerNameBox.Text = string.IsNullOrWhiteSpace(billToEdit.CustomerName) ? "Cash Sale" : billToEdit.CustomerName;
         CustomerPhoneBox.Text = billToEdit.CustomerPhone ?? "";
@@ -114,6 +115,7 @@ public partial class PosBilling : Window
     private readonly List<PosBillingSession> _sessions = [];
     private int _nextTabSequence = 1;
     private BillData? _lastSavedBill;
+    private string? _editBillNumber;
 
     private bool _hardwareScannerVerified = false;
     private string _scannerBuffer = "";
@@ -201,9 +203,9 @@ public partial class PosBilling : Window
 
     private void SwitchToSession(PosBillingSession target)
     {
-        // Switching to the tab already active skips saving, so its stored lines are reloaded as
-        // they were.
-        if (_activeSession != null && !ReferenceEquals(_activeSession, target))
+        // The screen is saved into the active tab first, also when it is the target, so switching
+        // to the tab already active reloads what is on the screen.
+        if (_activeSession != null)
         {
             SaveCurrentUiToActiveSession();
         }
@@ -1113,9 +1115,10 @@ public partial class PosBilling : Window
             string billNo = _activeSession?.BillNumber ?? $"POS-{DateTime.Now:yyyyMMdd-HHmmss}";
             string safeName = string.Concat(billNo.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
             string path = Path.Combine(PosBillsFolder, safeName + ".json");
-            // If a file with this bill number already exists, a new number with milliseconds is
-            // made instead. Only one retry is done, and the new name is not checked again.
-            if (File.Exists(path))
+            // If a file with this bill number already exists and is not the bill opened for edit,
+            // a new number with milliseconds is made instead. Only one retry is done, and the new
+            // name is not checked again.
+            if (File.Exists(path) && billNo != _editBillNumber)
             {
                 billNo = $"POS-{DateTime.Now:yyyyMMdd-HHmmss-fff}";
                 safeName = string.Concat(billNo.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));

@@ -202,14 +202,13 @@ public class OnlineJobTests : IClassFixture<StubServer>
     }
 
     [Fact]
-    public async Task OfflineWithoutEmail_SendsNothing()
+    public async Task OfflineWithEmail_SendsNothing()
     {
-        // An offline setup that was never signed in: no email in business.json and no user cache.
-        WriteSetup("", "offline");
-        File.Delete(Path.Combine(TestHome.AppData, "online_user_cache.json"));
-        CloudSyncService.ClearCache();
+        // An offline setup whose form saved an email into business.json.
+        WriteSetup(StubServer.Email, "offline");
         try
         {
+            Assert.False(CloudSyncService.IsOnlineEnabled());
             Assert.False(await CloudSyncService.SaveOrUpdateBillOnlineAsync(Bill("OFF-1"), isEdit: false));
             Assert.Empty(await CloudSyncService.FetchCustomersOnlineAsync());
         }
