@@ -255,6 +255,7 @@ namespace Bill_Book_Auto_Calculate
                 var doc = await PostJsonAsync(endpoint, payload);
                 if (doc != null && GetBool(doc.RootElement, "success"))
                     return doc;
+                doc?.Dispose();
                 // endpoint returned failure/no result — try next
             }
             return null;
@@ -372,7 +373,7 @@ namespace Bill_Book_Auto_Calculate
             return prop.ValueKind switch
             {
                 JsonValueKind.Number => prop.TryGetDecimal(out decimal d) ? d : fallback,
-                JsonValueKind.String => decimal.TryParse(prop.GetString(), out decimal d) ? d : fallback,
+                JsonValueKind.String => decimal.TryParse(prop.GetString(), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal d) ? d : fallback,
                 _                    => fallback
             };
         }
@@ -835,7 +836,7 @@ namespace Bill_Book_Auto_Calculate
                 {
                     name = i.Description.Trim(),
                     barcode = match?.Barcode ?? string.Empty,
-                    quantity = (int)Math.Ceiling(i.Quantity),
+                    quantity = i.Quantity,
                     rate = i.Price
                 };
             }).ToArray();
@@ -947,7 +948,7 @@ namespace Bill_Book_Auto_Calculate
                 currency = string.IsNullOrWhiteSpace(bill.Business?.CurrencyCode) ? "INR" : bill.Business!.CurrencyCode.Trim(),
                 subtotal,
                 discount_amount = discount,
-                discount_percent = subtotal > discount ? Math.Round((tax / (subtotal - discount)) * 100m, 2) : 0m,
+                discount_percent = subtotal > 0m ? Math.Round((discount / subtotal) * 100m, 2) : 0m,
                 tax_amount = tax,
                 round_off = 0m,
                 grand_total = grandTotal,

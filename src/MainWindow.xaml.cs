@@ -482,13 +482,22 @@ public partial class MainWindow : Window
                         if (!string.IsNullOrWhiteSpace(cloudBizAddress) && cloudBizAddress != "Your Address")  bAddress = cloudBizAddress;
                         if (!string.IsNullOrWhiteSpace(cloudBizContact) && cloudBizContact != "Your Contact")  bContact = cloudBizContact;
 
-                        // The cloud currency is handled as a symbol; a code such as "INR" is not
-                        // in SymbolToCurrencyCode's table and maps to INR by default, while the
-                        // symbol field keeps the raw cloud text.
+                        // The cloud sends the stored currency code (sign-up sends a code), which
+                        // selects its item in the online box; anything else is taken as a symbol.
                         if (!string.IsNullOrWhiteSpace(cloudCurrency))
                         {
-                            currencySymbol = cloudCurrency;
-                            currencyCode   = SymbolToCurrencyCode(currencySymbol);
+                            SelectCurrency(OnlineCurrencyBox, cloudCurrency);
+                            if (string.Equals(GetSelectedCurrencyCode(OnlineCurrencyBox), cloudCurrency, StringComparison.OrdinalIgnoreCase))
+                            {
+                                currencyCode   = GetSelectedCurrencyCode(OnlineCurrencyBox);
+                                currencySymbol = GetSelectedCurrencySymbol(OnlineCurrencyBox);
+                                currencyName   = (OnlineCurrencyBox?.SelectedItem as ComboBoxItem)?.Content?.ToString()!;
+                            }
+                            else
+                            {
+                                currencySymbol = cloudCurrency;
+                                currencyCode   = SymbolToCurrencyCode(currencySymbol);
+                            }
                         }
                     }
                 }

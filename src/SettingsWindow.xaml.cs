@@ -84,6 +84,8 @@ namespace Bill_Book_Auto_Calculate
 
                 ContactNumber.Text = data.ContactNumber ?? "";
                 Email.Text = data.Email ?? "";
+                // Online, this email is the signed-in account that the settings are saved to.
+                Email.IsReadOnly = CloudSyncService.IsOnlineEnabled();
                 WebsiteBox.Text = data.Website ?? "";
 
                 GstinBox.Text = data.GSTIN ?? "";
@@ -196,6 +198,8 @@ namespace Bill_Book_Auto_Calculate
 
                 CurrencyName = selectedCurrency?.Content?.ToString() ?? "Indian Rupee (₹)",
                 CurrencySymbol = selectedCurrency?.Tag?.ToString() ?? "₹",
+                // Bills read the code from business.json for their online copy.
+                CurrencyCode = (selectedCurrency?.Tag?.ToString() ?? "₹") switch { "$" => "USD", "£" => "GBP", "€" => "EUR", "¥" => "JPY", "C$" => "CAD", "A$" => "AUD", "د.إ" => "AED", _ => "INR" },
 
                 InvoicePrefix = InvoicePrefixBox.Text.Trim(),
                 FinancialYearSuffix = FySuffixBox.Text.Trim(),
@@ -237,6 +241,8 @@ namespace Bill_Book_Auto_Calculate
                 else
                 {
                     ShowToast("⚠ Saved locally; online sync failed.", success: false);
+                    data.OnlineSyncPending = true;
+                    File.WriteAllText(DataFile, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
                     MessageBox.Show(
                         "Your settings were saved on this device, but the server did not confirm the online update.\n\n" +
                         "Check your internet connection and inspect:\n" +
@@ -274,7 +280,7 @@ namespace Bill_Book_Auto_Calculate
             try
             {
                 string email = (Email.Text ?? string.Empty).Trim();
-                if (string.IsNullOrWhiteSpace(email))
+                if (string.IsNullOrWhiteSpace(email) || !CloudSyncService.IsOnlineEnabled())
                 {
                     return;
                 }
@@ -314,6 +320,15 @@ namespace Bill_Book_Auto_Calculate
                     : new ExtendedBusinessSettings();
                 settings ??= new ExtendedBusinessSettings();
 
+                // Local changes the server has not confirmed are sent again, not replaced by its older copy.
+                if (settings.OnlineSyncPending)
+                {
+                    if (!await TryUploadOnline(settings)) return;
+                    settings.OnlineSyncPending = false;
+                    await File.WriteAllTextAsync(DataFile, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+                    return;
+                }
+
                 string onlineName = ReadOnlineString(user, "business_name").Trim();
                 string onlineContact = ReadOnlineString(user, "business_contact").Trim();
                 string onlineAddress = ReadOnlineString(user, "business_address").Trim();
@@ -338,6 +353,7 @@ namespace Bill_Book_Auto_Calculate
                     };
                     if (!string.IsNullOrWhiteSpace(currencyName)) settings.CurrencyName = currencyName;
                     if (!string.IsNullOrWhiteSpace(currencySymbol)) settings.CurrencySymbol = currencySymbol;
+                    settings.CurrencyCode = currencyCode;
                 }
 
                 await File.WriteAllTextAsync(DataFile, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
@@ -385,8 +401,16 @@ namespace Bill_Book_Auto_Calculate
             onlineAddress = (onlineAddress ?? string.Empty).Trim();
 
             // Standard format:
-            // line1, city, state, pincode
-            var parts = onlineAddress.Split(new[] { ", " }, StringSplitOptions.None);
+            // line1, city, state, pincode (the line may hold commas of its own)
+            var parts = onlineAddress.Split(',', StringSplitOptions.TrimEntries);
+            if (parts.Length > 4)
+            {
+                settings.Address = string.Join(", ", parts[..^3]);
+                settings.City = parts[^3];
+                settings.State = parts[^2];
+                settings.Pincode = parts[^1];
+                return;
+            }
             if (parts.Length is >= 2 and <= 4)
             {
                 settings.Address = parts[0].Trim();
@@ -432,6 +456,10 @@ namespace Bill_Book_Auto_Calculate
                 {
                     throw new InvalidOperationException("The account email is missing.");
                 }
+                if (!CloudSyncService.IsOnlineEnabled())
+                {
+                    throw new InvalidOperationException("Online mode is off, so no account is signed in.");
+                }
 
                 string symbol = (data.CurrencySymbol ?? "₹").Trim();
                 string currencyCode = symbol switch
@@ -447,13 +475,14 @@ namespace Bill_Book_Auto_Calculate
                     _ => "INR",
                 };
 
+                // Empty parts keep their place, so the address is read back into the same fields.
                 string address = string.Join(", ", new[]
                 {
                     data.Address,
                     data.City,
                     data.State,
                     data.Pincode,
-                }.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()));
+                }.Select(x => (x ?? string.Empty).Trim()));
                 if (address.Length > 200) address = address.Substring(0, 200);
 
                 string businessName = (data.BusinessName ?? string.Empty).Trim();

@@ -14,6 +14,7 @@ namespace Bill_Book_Auto_Calculate
         public string Email { get; set; }
         public string CurrencyName { get; set; }
         public string CurrencySymbol { get; set; }
+        public string CurrencyCode { get; set; }
         public string Tagline { get; set; }
         public string City { get; set; }
         public string State { get; set; }
@@ -54,6 +55,10 @@ namespace Bill_Book_Auto_Calculate
         public bool EnableDiscount { get; set; } = true;
         public bool LowStockWarning { get; set; } = true;
         public bool PrintBankDetails { get; set; } = true;
+        /// <summary>
+        /// Set when the settings were saved here but the server did not confirm them.
+        /// </summary>
+        public bool OnlineSyncPending { get; set; }
     }
 
     /// <summary>

@@ -61,6 +61,15 @@ public sealed class BillBookServer : IDisposable
 
     public void Dispose() => _listener.Close();
 
+    /// <summary>
+    /// The POS bill a user saved under this number, as it was sent; the service itself never sends
+    /// it back, so the tests read it here.
+    /// </summary>
+    public JsonObject? PosBill(string email, string number)
+    {
+        lock (_lock) return ByEmail(email)?.PosBills.GetValueOrDefault(number)?.DeepClone() as JsonObject;
+    }
+
     private void Handle(HttpListenerContext context)
     {
         var request = context.Request;

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Bill_Book_Auto_Calculate;
 using BillBook.Stubs;
 using Item = Bill_Book_Auto_Calculate.BillItem;
@@ -33,6 +34,8 @@ public sealed class StubServer : IDisposable
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
 
+    public JsonObject? PosBill(string number) => _server.PosBill(Email, number);
+
     public void Dispose() => _server.Dispose();
 }
 
@@ -44,8 +47,13 @@ public sealed class StubServer : IDisposable
 public class OnlineJobTests : IClassFixture<StubServer>
 {
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+    private readonly StubServer _stub;
 
-    public OnlineJobTests() => WriteSetup(StubServer.Email, "online");
+    public OnlineJobTests(StubServer stub)
+    {
+        _stub = stub;
+        WriteSetup(StubServer.Email, "online");
+    }
 
     private static void WriteSetup(string email, string mode)
     {
@@ -96,6 +104,7 @@ public class OnlineJobTests : IClassFixture<StubServer>
     public async Task SaveBill_CreateThenUpdate_IsReadBackByTheBillFetch()
     {
         var bill = Bill("INV-2001");
+        bill.Items[0].Quantity = 1.5m;
         Assert.True(await CloudSyncService.SaveOrUpdateBillOnlineAsync(bill, isEdit: false));
         bill.PaidAmount = 210m;
         bill.BalanceDue = 0m;
@@ -106,12 +115,15 @@ public class OnlineJobTests : IClassFixture<StubServer>
         var back = ReadLocalBill("INV-2001");
         Assert.Equal(("Ravi Kumar", 210m, 0m), (back.CustomerName, back.PaidAmount, back.BalanceDue));
         Assert.Equal(["Rice", "Dal"], back.Items.Select(i => i.Description));
+        Assert.Equal([1.5m, 1m], back.Items.Select(i => i.Quantity));
     }
 
     [Fact]
     public async Task PosBill_IsSavedThenDeletedWithItsStandardBill()
     {
         var bill = Bill("POS-20260401-101500-123");
+        bill.Discount = 21m;
+        bill.Tax = 9.45m;
         var lines = new List<PosOnlineItem>
         {
             new() { ItemName = "Rice", Quantity = 2, Rate = 60m, Mrp = 60m, Amount = 120m },
@@ -120,6 +132,7 @@ public class OnlineJobTests : IClassFixture<StubServer>
 
         Assert.True(await CloudSyncService.SavePosBillOnlineAsync(bill, lines, "Cash"));
         Assert.Contains(bill.BillNumber, (await CloudSyncService.GetRemoteBillNumbersAsync())!);
+        Assert.Equal(10m, _stub.PosBill(bill.BillNumber)!["discount_percent"]!.GetValue<decimal>());
 
         Assert.True(await CloudSyncService.DeletePosBillOnlineAsync(bill.BillNumber));
         Assert.DoesNotContain(bill.BillNumber, (await CloudSyncService.GetRemoteBillNumbersAsync())!);
