@@ -225,12 +225,14 @@ public partial class AddPaymentWindow : Window
         }
 
         // Example of an id: a payment saved on 5 March 2024 with random number 4821 gets
-        // PAY-20240305-4821. Random.Next(1000, 9999) gives 1000 to 9998, so two payments on the
-        // same day can get the same id, and WriteAllText then overwrites the earlier file.
+        // PAY-20240305-4821. Random.Next(1000, 9999) gives 1000 to 9998; a number already used
+        // that day is drawn again, so an earlier payment file is never overwritten.
         try
         {
             // Generate payment ID
-            var paymentId = $"PAY-{DateTime.Now:yyyyMMdd}-{new Random().Next(1000, 9999)}";
+            string paymentId;
+            do paymentId = $"PAY-{DateTime.Now:yyyyMMdd}-{new Random().Next(1000, 9999)}";
+            while (File.Exists(Path.Combine(PaymentsFolder, $"{paymentId}.json")));
 
             // Create payment object
             var payment = new PaymentData

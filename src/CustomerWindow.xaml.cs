@@ -74,15 +74,25 @@ namespace Bill_Book_Auto_Calculate
                 try
                 {
                     string json = File.ReadAllText(CustomersFile);
-                    // An empty or unreadable customers file leaves an empty list rather than
-                    // stopping the window.
+                    // An empty customers file leaves an empty list rather than stopping the window.
                     AllCustomers = string.IsNullOrWhiteSpace(json) 
                         ? new List<CustomerInfo>() 
                         : JsonSerializer.Deserialize<List<CustomerInfo>>(json, _jsonOptions) ?? new List<CustomerInfo>();
                 }
-                catch
+                catch (JsonException)
                 {
+                    // As in the inventory, a file that is not valid JSON is kept in a timestamped
+                    // backup before an empty list can be saved over it.
+                    File.Copy(CustomersFile, Path.Combine(AppDataFolder, $"customers_backup_{DateTime.Now:yyyyMMddHHmmss}.json"), overwrite: true);
                     AllCustomers = new List<CustomerInfo>();
+                }
+                catch (Exception ex)
+                {
+                    // A file that cannot be read now (locked, no access) is not an empty one: the
+                    // window goes back to the dashboard before anything is saved over it.
+                    MessageBox.Show("The customers file could not be read: " + ex.Message, "Parties", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Dispatcher.InvokeAsync(() => GoToDashboard_Click(this, new RoutedEventArgs()));
+                    return;
                 }
             }
             else
@@ -158,6 +168,8 @@ namespace Bill_Book_Auto_Calculate
                 int added = 0;
                 foreach (var rc in remoteCustomers)
                 {
+                    // A blank phone was pushed as all zeros; read back, it is still no phone.
+                    if (rc.Phone?.Trim() == "0000000000") rc.Phone = "";
                     string cName = (rc.Name ?? "").Trim();
                     if (string.IsNullOrWhiteSpace(cName)) continue;
 
@@ -719,14 +731,23 @@ namespace Bill_Book_Auto_Calculate
 
             var sb = new StringBuilder();
             sb.AppendLine("Name,Phone,GSTIN,Email,Tier,Total Bills,Total Purchases,Balance Due,Last Purchase,Address,Notes");
+            // Embedded quotes are doubled, so each text field stays one quoted cell.
+            static string Q(string? v) => (v ?? "").Replace("\"", "\"\"");
             foreach (var c in AllCustomers.OrderBy(x => x.Name))
             {
-                sb.AppendLine($"\"{c.Name}\",\"{c.Phone}\",\"{c.Gstin}\",\"{c.Email}\",\"{c.CustomerType}\",{c.BillCount},{c.TotalPurchases:0.00},{c.BalanceDue:0.00},\"{c.LastPurchaseDateDisplay}\",\"{c.Address}\",\"{c.Notes}\"");
+                sb.AppendLine($"\"{Q(c.Name)}\",\"{Q(c.Phone)}\",\"{Q(c.Gstin)}\",\"{Q(c.Email)}\",\"{Q(c.CustomerType)}\",{c.BillCount},{c.TotalPurchases:0.00},{c.BalanceDue:0.00},\"{c.LastPurchaseDateDisplay}\",\"{Q(c.Address)}\",\"{Q(c.Notes)}\"");
             }
 
             // Written as UTF-8 so the rupee sign and non-ASCII names survive.
-            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
-            MessageBox.Show("Customer list exported to CSV successfully!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+                MessageBox.Show("Customer list exported to CSV successfully!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error exporting customers: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void NewInvoiceForParty_Click(object sender, RoutedEventArgs e)

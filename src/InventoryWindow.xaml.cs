@@ -25,6 +25,7 @@ namespace Bill_Book_Auto_Calculate
         private DateTime lastScanTime = DateTime.MinValue;
         private DateTime lastKeystrokeTime = DateTime.MinValue;
         private DispatcherTimer? scannerCheckTimer;
+        private DispatcherTimer? _messageTimer;
         private bool isScannerConnected = false;
         private int totalScansReceived = 0;
         private bool _updatingFilters = false;
@@ -110,7 +111,14 @@ namespace Bill_Book_Auto_Calculate
                     AllProducts = new List<ProductItem>();
                     SaveInventory();
                 }
-                catch { AllProducts = new List<ProductItem>(); }
+                catch (Exception ex)
+                {
+                    // A file that cannot be read now (locked, no access) is not an empty one: the
+                    // window goes back before anything is saved over it.
+                    MessageBox.Show("The inventory file could not be read: " + ex.Message, "Inventory", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Dispatcher.InvokeAsync(() => GoToDashboard_Click(this, new RoutedEventArgs()));
+                    return;
+                }
             }
             else
             {
@@ -545,8 +553,9 @@ namespace Bill_Book_Auto_Calculate
             LastScannedText.Visibility = Visibility.Visible;
 
             // Each message starts its own 5-second timer, which stops itself after hiding the
-            // text.
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+            // text; the timer of an earlier message is stopped first, so it cannot hide this one.
+            _messageTimer?.Stop();
+            var timer = _messageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
             timer.Tick += (_, _) =>
             {
                 LastScannedText.Visibility = Visibility.Collapsed;
@@ -1109,8 +1118,12 @@ namespace Bill_Book_Auto_Calculate
             var dlg = new Microsoft.Win32.SaveFileDialog { Title = "Export Inventory JSON", Filter = "JSON File (*.json)|*.json", FileName = $"Inventory_{DateTime.Now:yyyyMMdd}.json" };
             if (dlg.ShowDialog() != true) return;
 
-            File.WriteAllText(dlg.FileName, System.Text.Json.JsonSerializer.Serialize(AllProducts, _jsonOptions));
-            MessageBox.Show($"Exported {AllProducts.Count} product(s)!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                File.WriteAllText(dlg.FileName, System.Text.Json.JsonSerializer.Serialize(AllProducts, _jsonOptions));
+                MessageBox.Show($"Exported {AllProducts.Count} product(s)!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private void ExportCsv_Click(object sender, RoutedEventArgs e)
@@ -1125,14 +1138,20 @@ namespace Bill_Book_Auto_Calculate
 
             var sb = new StringBuilder();
             sb.AppendLine("Item Name,Category,Item Code,Barcode,Unit,MRP,Selling Price,Purchase Cost,Stock Qty,Stock Value,Low Stock Threshold");
+            // Text fields are wrapped in quotes with embedded quotes doubled, and numbers are
+            // written with two decimals.
+            static string Q(string? v) => (v ?? "").Replace("\"", "\"\"");
             foreach (var p in AllProducts.OrderBy(x => x.Name))
             {
-                // Text fields are wrapped in quotes, and numbers are written with two decimals.
-                sb.AppendLine($"\"{p.Name}\",\"{p.CategoryDisplay}\",\"{p.ItemCodeDisplay}\",\"{p.Barcode}\",\"{p.Unit}\",{p.Mrp:0.00},{p.Price:0.00},{p.CostPrice:0.00},{p.Stock},{p.StockValue:0.00},{p.LowStockThreshold}");
+                sb.AppendLine($"\"{Q(p.Name)}\",\"{Q(p.CategoryDisplay)}\",\"{Q(p.ItemCodeDisplay)}\",\"{Q(p.Barcode)}\",\"{Q(p.Unit)}\",{p.Mrp:0.00},{p.Price:0.00},{p.CostPrice:0.00},{p.Stock},{p.StockValue:0.00},{p.LowStockThreshold}");
             }
             // UTF-8 is chosen explicitly so that symbols such as ₹ in names survive.
-            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-            MessageBox.Show("Inventory CSV report exported successfully!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                MessageBox.Show("Inventory CSV report exported successfully!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         // ========================== NAVIGATION ==========================

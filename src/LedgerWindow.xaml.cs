@@ -109,10 +109,23 @@ namespace Bill_Book_Auto_Calculate
             if (File.Exists(AccountsFile))
             {
                 try { list = JsonSerializer.Deserialize<List<LedgerAccount>>(File.ReadAllText(AccountsFile)); }
-                catch { }
+                catch (JsonException)
+                {
+                    // As in the inventory, a file that is not valid JSON is kept in a timestamped
+                    // backup before the defaults are written over it.
+                    File.Copy(AccountsFile, Path.Combine(AppDataFolder, $"accounts_backup_{DateTime.Now:yyyyMMddHHmmss}.json"), overwrite: true);
+                }
+                catch (Exception ex)
+                {
+                    // A file that cannot be read now (locked, no access) is not an empty one: the
+                    // window goes back to the dashboard before anything is saved over it.
+                    MessageBox.Show("The accounts file could not be read: " + ex.Message, "Ledger", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Dispatcher.InvokeAsync(() => GoToDashboard_Click(this, new RoutedEventArgs()));
+                    return;
+                }
             }
 
-            // A missing, unreadable or empty file is replaced with the three default accounts,
+            // A missing, malformed or empty file is replaced with the three default accounts,
             // which are written back to disk. Because of this the window never starts with no
             // accounts.
             if (list == null || list.Count == 0)
@@ -206,6 +219,7 @@ namespace Bill_Book_Auto_Calculate
 
             string defaultCashAccName = Accounts.FirstOrDefault()?.Name ?? "Cash in Hand";
             string defaultCashAccId = Accounts.FirstOrDefault()?.Id ?? "ACC_CASH";
+            int unreadable = 0;
 
             // 1. Loads Invoices (Sales)
             if (!Directory.Exists(BillsFolder)) Directory.CreateDirectory(BillsFolder);
@@ -238,7 +252,7 @@ namespace Bill_Book_Auto_Calculate
                         PaymentStatus = status
                     });
                 }
-                catch { }
+                catch { unreadable++; }
             }
 
             // 2. Loads standalone Payments
@@ -274,8 +288,10 @@ namespace Bill_Book_Auto_Calculate
                         PaymentStatus = "Received"
                     });
                 }
-                catch { }
+                catch { unreadable++; }
             }
+            if (unreadable > 0)
+                MessageBox.Show($"{unreadable} saved invoice or payment file(s) could not be read and are left out of the ledger.", "Ledger", MessageBoxButton.OK, MessageBoxImage.Warning);
 
             // 3. Loads Cashbook Entries
             if (File.Exists(CashbookFile))
@@ -286,7 +302,17 @@ namespace Bill_Book_Auto_Calculate
                     var entries = JsonSerializer.Deserialize<List<CashbookEntry>>(json);
                     if (entries != null) AllCashbookEntries = entries;
                 }
-                catch { AllCashbookEntries = new List<CashbookEntry>(); }
+                catch (JsonException)
+                {
+                    File.Copy(CashbookFile, Path.Combine(AppDataFolder, $"cashbook_backup_{DateTime.Now:yyyyMMddHHmmss}.json"), overwrite: true);
+                    AllCashbookEntries = new List<CashbookEntry>();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("The cashbook file could not be read: " + ex.Message, "Ledger", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Dispatcher.InvokeAsync(() => GoToDashboard_Click(this, new RoutedEventArgs()));
+                    AllCashbookEntries = new List<CashbookEntry>();
+                }
             }
 
             foreach (var c in AllCashbookEntries)
@@ -797,7 +823,7 @@ namespace Bill_Book_Auto_Calculate
 
             var newEntry = new CashbookEntry
             {
-                EntryId = $"CB-{DateTime.Now:yyMMddHHmmss}",
+                EntryId = $"CB-{DateTime.Now:yyMMddHHmmssfff}",
                 Date = CbDatePicker.SelectedDate ?? DateTime.Today,
                 AccountId = acc.Id,
                 AccountName = acc.Name,
@@ -854,7 +880,7 @@ namespace Bill_Book_Auto_Calculate
                 var json = JsonSerializer.Serialize(AllCashbookEntries, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(CashbookFile, json);
             }
-            catch { }
+            catch (Exception ex) { MessageBox.Show("Error saving cashbook: " + ex.Message, "Save Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         #endregion
@@ -957,9 +983,8 @@ namespace Bill_Book_Auto_Calculate
 
             var accSelection = PayAccountCombo.SelectedItem as LedgerAccount ?? Accounts.FirstOrDefault();
             string method = (PayMethodCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Cash";
-            // The Id doubles as the file name. Two saves within the same second overwrite the same
-            // payment file.
-            string refNo = "PAY-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            // The Id doubles as the file name; the milliseconds keep two quick saves in separate files.
+            string refNo = "PAY-" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
             var payment = new PaymentData
             {
@@ -1011,10 +1036,9 @@ namespace Bill_Book_Auto_Calculate
             var customer = (sender as Button)?.DataContext as CustomerBalance;
             if (customer == null) return;
             PayCustomerCombo.Text = customer.CustomerName;
-            // The form is prefilled with the full amount outstanding, formatted with the current
-            // culture. SaveModalPayment parses it with the invariant culture, which can misread it
-            // where the comma is the decimal separator.
-            PayAmountBox.Text = customer.OutstandingBalance > 0 ? customer.OutstandingBalance.ToString("0.00") : "";
+            // The form is prefilled with the full amount outstanding, formatted with the invariant
+            // culture that SaveModalPayment parses it with.
+            PayAmountBox.Text = customer.OutstandingBalance > 0 ? customer.OutstandingBalance.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "";
             PayDatePicker.SelectedDate = DateTime.Today;
             PaymentModalOverlay.Visibility = Visibility.Visible;
         }
@@ -1140,8 +1164,12 @@ namespace Bill_Book_Auto_Calculate
             };
 
             if (saveDialog.ShowDialog() != true) return;
-            GenerateLedgerPdf(saveDialog.FileName);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            try
+            {
+                GenerateLedgerPdf(saveDialog.FileName);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            }
+            catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private void ExportCashbookPdf_Click(object sender, RoutedEventArgs e)
@@ -1160,8 +1188,12 @@ namespace Bill_Book_Auto_Calculate
             };
 
             if (saveDialog.ShowDialog() != true) return;
-            GenerateCashbookPdf(saveDialog.FileName);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            try
+            {
+                GenerateCashbookPdf(saveDialog.FileName);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            }
+            catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private void ExportCustomerBalances_Click(object sender, RoutedEventArgs e)
@@ -1177,8 +1209,12 @@ namespace Bill_Book_Auto_Calculate
             };
 
             if (saveDialog.ShowDialog() != true) return;
-            GenerateCustomerBalancesPdf(saveDialog.FileName);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            try
+            {
+                GenerateCustomerBalancesPdf(saveDialog.FileName);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            }
+            catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private void ExportCsv_Click(object sender, RoutedEventArgs e)
@@ -1198,8 +1234,12 @@ namespace Bill_Book_Auto_Calculate
             {
                 sb.AppendLine($"{entry.Date:yyyy-MM-dd},\"{EscapeCsv(entry.TransactionType)}\",\"{EscapeCsv(entry.ReferenceNumber)}\",\"{EscapeCsv(entry.AccountName)}\",\"{EscapeCsv(entry.CustomerName)}\",\"{EscapeCsv(entry.Description)}\",{entry.Debit:0.00},{entry.Credit:0.00},\"{EscapeCsv(entry.PaymentStatus)}\"");
             }
-            File.WriteAllText(saveDialog.FileName, sb.ToString(), Encoding.UTF8);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            try
+            {
+                File.WriteAllText(saveDialog.FileName, sb.ToString(), Encoding.UTF8);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = saveDialog.FileName, UseShellExecute = true });
+            }
+            catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         /// <summary>

@@ -82,6 +82,7 @@ namespace Bill_Book_Auto_Calculate
             try
             {
                 if (!Directory.Exists(BillsFolder)) Directory.CreateDirectory(BillsFolder);
+                int unreadable = 0;
                 foreach (string file in Directory.EnumerateFiles(BillsFolder, "*.json"))
                 {
                     try
@@ -89,8 +90,11 @@ namespace Bill_Book_Auto_Calculate
                         BillData bill = JsonSerializer.Deserialize<BillData>(File.ReadAllText(file));
                         if (bill != null) _allBills.Add(bill);
                     }
-                    catch (Exception) { }
+                    catch (Exception) { unreadable++; }
                 }
+                if (unreadable > 0)
+                    MessageBox.Show($"{unreadable} saved invoice file(s) could not be read and are left out of these reports.",
+                        "Reports", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch (Exception ex)
             {
@@ -477,7 +481,7 @@ namespace Bill_Book_Auto_Calculate
             })).GroupBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase)
                .Select(g => new ItemReport(g.Key, g.Sum(i => i.Qty),
                    g.Select(i => i.Invoice).Distinct().Count(), g.Sum(i => i.Total),
-                   g.Sum(i => i.Total) / Math.Max(1, g.Sum(i => i.Qty))))
+                   g.Sum(i => i.Qty) > 0 ? g.Sum(i => i.Total) / g.Sum(i => i.Qty) : 0))
                .OrderByDescending(i => i.Revenue).ToList();
             decimal total = items.Sum(i => i.Revenue);
             // Shares need the grand total, so they are set after grouping. With zero total
@@ -660,17 +664,18 @@ namespace Bill_Book_Auto_Calculate
             var fonts = new DocumentFormat.OpenXml.Spreadsheet.Fonts(
                 new DocumentFormat.OpenXml.Spreadsheet.Font(new DocumentFormat.OpenXml.Spreadsheet.FontSize { Val = 11 }, new DocumentFormat.OpenXml.Spreadsheet.FontName { Val = "Calibri" }),
                 new DocumentFormat.OpenXml.Spreadsheet.Font(new DocumentFormat.OpenXml.Spreadsheet.Bold(), new DocumentFormat.OpenXml.Spreadsheet.FontSize { Val = 11 }, new DocumentFormat.OpenXml.Spreadsheet.Color { Rgb = "FFFFFFFF" }),
-                new DocumentFormat.OpenXml.Spreadsheet.Font(new DocumentFormat.OpenXml.Spreadsheet.Bold(), new DocumentFormat.OpenXml.Spreadsheet.FontSize { Val = 15 }, new DocumentFormat.OpenXml.Spreadsheet.Color { Rgb = "FF17263C" }));
+                new DocumentFormat.OpenXml.Spreadsheet.Font(new DocumentFormat.OpenXml.Spreadsheet.Bold(), new DocumentFormat.OpenXml.Spreadsheet.FontSize { Val = 15 }, new DocumentFormat.OpenXml.Spreadsheet.Color { Rgb = "FF17263C" }),
+                new DocumentFormat.OpenXml.Spreadsheet.Font(new DocumentFormat.OpenXml.Spreadsheet.Bold(), new DocumentFormat.OpenXml.Spreadsheet.FontSize { Val = 11 }, new DocumentFormat.OpenXml.Spreadsheet.Color { Rgb = "FF17263C" }));
             // The first two fills (None and Gray125) are the ones the spreadsheet format reserves.
             // Custom fills therefore start at index 2.
             var fills = new DocumentFormat.OpenXml.Spreadsheet.Fills(new DocumentFormat.OpenXml.Spreadsheet.Fill(new DocumentFormat.OpenXml.Spreadsheet.PatternFill { PatternType = DocumentFormat.OpenXml.Spreadsheet.PatternValues.None }), new DocumentFormat.OpenXml.Spreadsheet.Fill(new DocumentFormat.OpenXml.Spreadsheet.PatternFill { PatternType = DocumentFormat.OpenXml.Spreadsheet.PatternValues.Gray125 }), new DocumentFormat.OpenXml.Spreadsheet.Fill(new DocumentFormat.OpenXml.Spreadsheet.PatternFill(new DocumentFormat.OpenXml.Spreadsheet.ForegroundColor { Rgb = "FF17263C" }) { PatternType = DocumentFormat.OpenXml.Spreadsheet.PatternValues.Solid }), new DocumentFormat.OpenXml.Spreadsheet.Fill(new DocumentFormat.OpenXml.Spreadsheet.PatternFill(new DocumentFormat.OpenXml.Spreadsheet.ForegroundColor { Rgb = "FFF1F5F9" }) { PatternType = DocumentFormat.OpenXml.Spreadsheet.PatternValues.Solid }));
             var borders = new DocumentFormat.OpenXml.Spreadsheet.Borders(new DocumentFormat.OpenXml.Spreadsheet.Border(new DocumentFormat.OpenXml.Spreadsheet.LeftBorder(), new DocumentFormat.OpenXml.Spreadsheet.RightBorder(), new DocumentFormat.OpenXml.Spreadsheet.TopBorder(), new DocumentFormat.OpenXml.Spreadsheet.BottomBorder(), new DocumentFormat.OpenXml.Spreadsheet.DiagonalBorder()));
             // Style indexes used by ExcelCell: 0 plain, 1 white bold on dark (header), 2
-            // "#,##0.00" number, 3 large title, 4 white bold on light fill (TOTAL label).
+            // "#,##0.00" number, 3 large title, 4 dark bold on light fill (TOTAL label).
             var cellFormats = new DocumentFormat.OpenXml.Spreadsheet.CellFormats(
                 new DocumentFormat.OpenXml.Spreadsheet.CellFormat(), new DocumentFormat.OpenXml.Spreadsheet.CellFormat { FontId = 1, FillId = 2, ApplyFont = true, ApplyFill = true },
                 new DocumentFormat.OpenXml.Spreadsheet.CellFormat { NumberFormatId = 4, ApplyNumberFormat = true }, new DocumentFormat.OpenXml.Spreadsheet.CellFormat { FontId = 2, ApplyFont = true },
-                new DocumentFormat.OpenXml.Spreadsheet.CellFormat { FontId = 1, FillId = 3, ApplyFont = true, ApplyFill = true });
+                new DocumentFormat.OpenXml.Spreadsheet.CellFormat { FontId = 3, FillId = 3, ApplyFont = true, ApplyFill = true });
             // Each collection carries an explicit count equal to its number of children, set after
             // all children are added.
             fonts.Count = (uint)fonts.ChildElements.Count; fills.Count = (uint)fills.ChildElements.Count; borders.Count = (uint)borders.ChildElements.Count; cellFormats.Count = (uint)cellFormats.ChildElements.Count;
