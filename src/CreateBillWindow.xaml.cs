@@ -249,6 +249,11 @@ namespace Bill_Book_Auto_Calculate
             _lastAcceptedBarcodeAt = now;
             System.Media.SystemSounds.Beep.Play();
 
+            // A cell still in edit is committed first, so the grid refresh below never runs
+            // inside an open edit.
+            ItemsGrid?.CommitEdit(DataGridEditingUnit.Cell, true);
+            ItemsGrid?.CommitEdit(DataGridEditingUnit.Row, true);
+
             // Match existing bill lines by Name only.
             var existing = Items.FirstOrDefault(i =>
                 string.Equals(i.Description, product.Name, StringComparison.OrdinalIgnoreCase));
@@ -728,8 +733,9 @@ namespace Bill_Book_Auto_Calculate
                         AllCustomers,
                         new JsonSerializerOptions { WriteIndented = true }));
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Could not save customers: " + ex.Message, "Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1136,7 +1142,13 @@ namespace Bill_Book_Auto_Calculate
 
                 SafeUpdateTotal();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A bill that cannot be read is not saved over: the window goes back to new-bill
+                // mode.
+                _editBillFilePath = null;
+                LogCrash(ex);
+            }
         }
 
         private void SaveCustomerData()
@@ -1663,8 +1675,9 @@ namespace Bill_Book_Auto_Calculate
                         AllProducts,
                         new JsonSerializerOptions { WriteIndented = true }));
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Could not save inventory: " + ex.Message, "Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1682,8 +1695,8 @@ namespace Bill_Book_Auto_Calculate
                 if (product != null)
                 {
                     // Quantity is cut to a whole number for stock, so 2.7 units takes 2 from
-                    // stock.
-                    int requiredQty = (int)item.Quantity;
+                    // stock. Lines of the same product add up.
+                    int requiredQty = (int)item.Quantity + pendingReductions.GetValueOrDefault(product);
                     if (product.Stock < requiredQty)
                     {
                         shortages.Add($"{product.Name} (Available: {product.Stock}, Required: {requiredQty})");
@@ -1987,9 +2000,14 @@ namespace Bill_Book_Auto_Calculate
         {
             if (BillNumberBox != null)
             {
-                // Random.Next excludes its upper bound, so the suffix runs from 1000 to 9998. The
-                // same number can come up twice on one day.
-                BillNumberBox.Text = $"INV-{DateTime.Now:yyyyMMdd}-{new Random().Next(1000, 9999)}";
+                // Random.Next excludes its upper bound, so the suffix runs from 1000 to 9998. A
+                // number whose bill file already exists is picked again, so no saved bill is
+                // overwritten by a new one.
+                do
+                {
+                    BillNumberBox.Text = $"INV-{DateTime.Now:yyyyMMdd}-{new Random().Next(1000, 9999)}";
+                }
+                while (File.Exists(Path.Combine(BillsFolder, SafeFileName(BillNumberBox.Text) + ".json")));
             }
         }
 

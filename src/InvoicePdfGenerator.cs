@@ -105,10 +105,10 @@ namespace Bill_Book_Auto_Calculate
                 }
             }
 
-            // The totals, amount-in-words and footer blocks need about 155 pt above the 35 pt
+            // The totals, amount-in-words and footer blocks need about 245 pt above the 35 pt
             // bottom margin. If they do not fit, they move to a new page that has only the header,
             // without the parties block or table header.
-            if (layout.Y + 155 > layout.H - 35)
+            if (layout.Y + 245 > layout.H - 35)
             {
                 DrawPageFooter(layout, accent);
                 layout = CreatePage(doc);
@@ -134,8 +134,7 @@ namespace Bill_Book_Auto_Calculate
             layout.Y += 46;
 
             // The footer height is clamped to 75–100 pt, aiming to stop 38 pt above the page
-            // bottom. On a nearly full page it keeps 75 pt, even if that runs into the page
-            // footer.
+            // bottom. On a nearly full page it keeps 75 pt.
             double footerH = Math.Max(75, Math.Min(100, layout.H - layout.Y - 38));
             double termsW = layout.W * 0.61;
             DrawBox(layout.Gfx, layout.X, layout.Y, termsW, footerH, templateId == 1 ? Grid : accent, XBrushes.White, true);

@@ -101,6 +101,7 @@ namespace Bill_Book_Auto_Calculate
                     int startIndex = request.IndexOf("barcode=") + 8;
                     int endIndex = request.IndexOf("&", startIndex);
                     if (endIndex == -1) endIndex = request.IndexOf(" ", startIndex);
+                    if (endIndex == -1) endIndex = request.Length;
 
                     string barcode = request.Substring(startIndex, endIndex - startIndex);
                     barcode = Uri.UnescapeDataString(barcode);
@@ -116,9 +117,12 @@ namespace Bill_Book_Auto_Calculate
                     byte[] responseBytes = Encoding.UTF8.GetBytes(httpResponse);
                     stream.Write(responseBytes, 0, responseBytes.Length);
                 }
-                client.Close();
             }
             catch { }
+            finally
+            {
+                client.Close();
+            }
         }
 
         private string GetScannerHTML()

@@ -511,10 +511,20 @@ namespace Bill_Book_Auto_Calculate
             }
 
             // Paying marks the full grand total as paid. The list is then reloaded from disk so
-            // the row, the totals and the filters reflect the saved values.
+            // the row, the totals and the filters reflect the saved values, also after a failed
+            // write.
             v.Source.PaidAmount = v.Source.GrandTotal;
             v.Source.BalanceDue = 0;
-            SaveUpdatedBillEverywhere(v.Source);
+            try
+            {
+                SaveUpdatedBillEverywhere(v.Source);
+            }
+            catch (Exception ex)
+            {
+                LoadAllPosBills();
+                MessageBox.Show("Could not mark bill as paid: " + ex.Message, "Update Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             LoadAllPosBills();
             MessageBox.Show($"Bill {v.BillNumber} marked as fully paid.", "Updated", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -617,11 +627,18 @@ namespace Bill_Book_Auto_Calculate
             sb.AppendLine("Bill Number,Date,Customer Name,Phone,Items Count,Subtotal,Discount,Tax,Grand Total,Paid Amount,Balance Due,Status");
             foreach (var b in _filteredBills)
             {
-                sb.AppendLine($"\"{b.BillNumber}\",\"{b.BillDate:yyyy-MM-dd HH:mm}\",\"{b.CustomerName}\",\"{b.CustomerPhone}\",{b.ItemCount},{b.Source.SubTotal:0.00},{b.Source.Discount:0.00},{b.Source.Tax:0.00},{b.GrandTotal:0.00},{b.PaidAmount:0.00},{b.BalanceDue:0.00},\"{b.PaymentStatus}\"");
+                sb.AppendLine($"\"{b.BillNumber.Replace("\"", "\"\"")}\",\"{b.BillDate:yyyy-MM-dd HH:mm}\",\"{b.CustomerName.Replace("\"", "\"\"")}\",\"{b.CustomerPhone.Replace("\"", "\"\"")}\",{b.ItemCount},{b.Source.SubTotal:0.00},{b.Source.Discount:0.00},{b.Source.Tax:0.00},{b.GrandTotal:0.00},{b.PaidAmount:0.00},{b.BalanceDue:0.00},\"{b.PaymentStatus}\"");
             }
 
-            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-            MessageBox.Show("POS Sales Report exported successfully!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                MessageBox.Show("POS Sales Report exported successfully!", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not export CSV: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>

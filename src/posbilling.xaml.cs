@@ -89,6 +89,7 @@ public partial class PosBilling : Window
                 _cart.Add(line);
             }
         }
+        _editBillLines = _cart.Select(CloneLine).ToList();
 
         UpdateCartCountAndEmptyState();
         UpdateTotals();
@@ -116,6 +117,7 @@ public partial class PosBilling : Window
     private int _nextTabSequence = 1;
     private BillData? _lastSavedBill;
     private string? _editBillNumber;
+    private List<PosCartLine> _editBillLines = [];
 
     private bool _hardwareScannerVerified = false;
     private string _scannerBuffer = "";
@@ -481,8 +483,9 @@ public partial class PosBilling : Window
             Directory.CreateDirectory(_appData);
             File.WriteAllText(CustomersFile, JsonSerializer.Serialize(_allCustomers, _jsonOptions));
         }
-        catch
+        catch (Exception ex)
         {
+            MessageBox.Show("Could not save customers: " + ex.Message, "POS Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -1136,7 +1139,7 @@ public partial class PosBilling : Window
                 Items = lines.Select(i => new BillItem
                 {
                     Description = i.DiscountPercent > 0 ? $"{i.Name} ({i.DiscountPercent:0.##}% off)" : i.Name,
-                    Quantity = (int)Math.Ceiling(i.Quantity),
+                    Quantity = i.Quantity,
                     Price = Math.Round(i.UnitPrice * (1 - i.DiscountPercent / 100m), 2)
                 }).ToList(),
                 SubTotal = subtotal,
@@ -1166,8 +1169,9 @@ public partial class PosBilling : Window
             File.WriteAllText(mainTempPath, posJson);
             File.Move(mainTempPath, mainBillPath, true);
 
-            // 4. Update inventory stock automatically
-            UpdateInventoryStock(lines);
+            // 4. Update inventory stock automatically. A bill saved over the one opened for edit
+            // takes only what its opened lines had not already taken.
+            UpdateInventoryStock(lines, billNo == _editBillNumber ? _editBillLines : []);
 
             // The print modal buttons read this field. It is set before the online sync, so
             // printing works even if the sync fails.
@@ -1198,6 +1202,10 @@ public partial class PosBilling : Window
                 }).ToList();
 
                 string paymentMethod = PaymentMethodCombo.SelectedItem?.ToString() ?? "Cash";
+                // Clearing also gives the active tab a new bill number. The next sale in this tab
+                // then cannot reuse the number just saved. It is done before the sync is awaited,
+                // so a second save or a tab switch meanwhile finds this sale already cleared.
+                ClearSale(true);
                 // Runs after every local write has finished. A false return or an exception only
                 // changes the status message; the bill stays saved.
                 onlineSaved = await CloudSyncService.SavePosBillOnlineAsync(bill, onlineItems, paymentMethod);
@@ -1215,9 +1223,6 @@ public partial class PosBilling : Window
             StatusText.Text = onlineSaved
                 ? $"POS Bill {billNo} saved locally and synced to online POS + Bills tables."
                 : $"POS Bill {billNo} saved locally. Online sync failed/pending; see pos_sync_error.log.";
-            // Clearing also gives the active tab a new bill number. The next sale in this tab then
-            // cannot reuse the number just saved.
-            ClearSale(true);
             // Inventory is reloaded from disk so the search list shows stock after the deduction.
             LoadInventory();
             BuildCategoryFilter();
@@ -1593,9 +1598,10 @@ public partial class PosBilling : Window
 
     /// <summary>
     /// Rewrites inventory.json row by row as raw JSON so that fields ProductItem does not model are
-    /// kept. Stock is cut by the rounded-up quantity and never goes below 0.
+    /// kept. Stock is cut by the rounded-up quantity, less that of the lines already taken, and
+    /// never goes below 0.
     /// </summary>
-    private void UpdateInventoryStock(List<PosCartLine> lines)
+    private void UpdateInventoryStock(List<PosCartLine> lines, List<PosCartLine> alreadyTaken)
     {
         if (!File.Exists(InventoryFile)) return;
         try
@@ -1612,10 +1618,11 @@ public partial class PosBilling : Window
                 string name = GetJsonString(dict, "Name");
                 string id = GetJsonString(dict, "Id");
 
-                var soldQty = lines
+                int Sold(List<PosCartLine> from) => from
                     .Where(i => (!string.IsNullOrWhiteSpace(i.ProductId) && string.Equals(i.ProductId, id, StringComparison.OrdinalIgnoreCase)) ||
                                 (string.IsNullOrWhiteSpace(i.ProductId) && string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase)))
                     .Sum(i => (int)Math.Ceiling(i.Quantity));
+                var soldQty = Sold(lines) - Sold(alreadyTaken);
 
                 if (soldQty > 0)
                 {
@@ -1633,7 +1640,7 @@ public partial class PosBilling : Window
         }
         catch (Exception ex)
         {
-            if (StatusText != null) StatusText.Text = "Bill saved, but stock update failed: " + ex.Message;
+            MessageBox.Show("Bill saved, but stock update failed: " + ex.Message, "POS Error", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -68,6 +68,21 @@ public class InvoicePdfTests
     }
 
     [Fact]
+    public void GenerateA4_SixteenItems_KeepsTermsAndSignatureOnThePage()
+    {
+        RegisterFonts();
+        string path = Path.Combine(TestHome.Root, "a4-sixteen.pdf");
+        var items = Enumerable.Range(1, 16).Select(i => new Item { Description = "Item " + i, Quantity = 1, Price = 10m }).ToList();
+
+        InvoicePdfGenerator.GenerateA4(path, Shop, "INV-1016", new DateTime(2026, 5, 4),
+            "Ravi Kumar", "9876543210", "12 MG Road", items, 160m, 0m, 10m, 150m, 0m, 2);
+
+        string text = PdfText(path);
+        Assert.Contains("Thank you for your business.", text);
+        Assert.Contains("Authorized Signature", text);
+    }
+
+    [Fact]
     public void GenerateThermal_WritesBillNumberCustomerAndGrandTotal()
     {
         RegisterFonts();
