@@ -199,7 +199,7 @@ namespace Bill_Book_Auto_Calculate
                 CurrencyName = selectedCurrency?.Content?.ToString() ?? "Indian Rupee (₹)",
                 CurrencySymbol = selectedCurrency?.Tag?.ToString() ?? "₹",
                 // Bills read the code from business.json for their online copy.
-                CurrencyCode = (selectedCurrency?.Tag?.ToString() ?? "₹") switch { "$" => "USD", "£" => "GBP", "€" => "EUR", "¥" => "JPY", "C$" => "CAD", "A$" => "AUD", "د.إ" => "AED", _ => "INR" },
+                CurrencyCode = CurrencyCodeOf(selectedCurrency?.Tag?.ToString()),
 
                 InvoicePrefix = InvoicePrefixBox.Text.Trim(),
                 FinancialYearSuffix = FySuffixBox.Text.Trim(),
@@ -441,6 +441,23 @@ namespace Bill_Book_Auto_Calculate
                 : value.ToString();
         }
 
+        private static string CurrencyCodeOf(string? currencySymbol)
+        {
+            string symbol = (currencySymbol ?? "₹").Trim();
+            return symbol switch
+            {
+                "₹" => "INR",
+                "$" => "USD",
+                "£" => "GBP",
+                "€" => "EUR",
+                "¥" => "JPY",
+                "C$" => "CAD",
+                "A$" => "AUD",
+                "د.إ" => "AED",
+                _ => "INR",
+            };
+        }
+
         /// <summary>
         /// Uploads the business name, address, contact and currency to the online account record.
         /// Returns false if the network or server response is unsuccessful.
@@ -461,19 +478,7 @@ namespace Bill_Book_Auto_Calculate
                     throw new InvalidOperationException("Online mode is off, so no account is signed in.");
                 }
 
-                string symbol = (data.CurrencySymbol ?? "₹").Trim();
-                string currencyCode = symbol switch
-                {
-                    "₹" => "INR",
-                    "$" => "USD",
-                    "£" => "GBP",
-                    "€" => "EUR",
-                    "¥" => "JPY",
-                    "C$" => "CAD",
-                    "A$" => "AUD",
-                    "د.إ" => "AED",
-                    _ => "INR",
-                };
+                string currencyCode = CurrencyCodeOf(data.CurrencySymbol);
 
                 // Empty parts keep their place, so the address is read back into the same fields.
                 string address = string.Join(", ", new[]
