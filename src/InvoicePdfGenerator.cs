@@ -325,7 +325,7 @@ namespace Bill_Book_Auto_Calculate
         private static void DrawTableHeader(XGraphics gfx, double x, double y, double w, double h, double[] ratios, string[] headers, XColor accent, bool excel)
         {
             XColor fillColor = excel ? XColor.FromArgb(232, 237, 242) : accent;
-            XColor textColor = excel ? XColor.FromArgb(35, 42, 52) : XColors.White;
+            XColor textColor = excel ? Ink : XColors.White;
             gfx.DrawRectangle(new XSolidBrush(fillColor), x, y, w, h);
             double cx = x;
             for (int i = 0; i < ratios.Length; i++)
@@ -365,7 +365,7 @@ namespace Bill_Book_Auto_Calculate
                 // The description column is left-aligned, the numeric columns are right-aligned
                 // and the SL column is centred.
                 XStringFormat fmt = i == 1 ? XStringFormats.CenterLeft : (i >= 2 ? XStringFormats.CenterRight : XStringFormats.Center);
-                gfx.DrawString(cells[i], new XFont("Segoe UI", 7.6, XFontStyleEx.Regular), new XSolidBrush(XColor.FromArgb(35, 42, 52)), rect, fmt);
+                gfx.DrawString(cells[i], new XFont("Segoe UI", 7.6, XFontStyleEx.Regular), new XSolidBrush(Ink), rect, fmt);
                 cx += cw;
             }
         }
@@ -394,13 +394,13 @@ namespace Bill_Book_Auto_Calculate
             double cy = y + 2;
             // These amounts use the current culture's N2 format, unlike the invariant culture used
             // in the item rows.
-            DrawTotalLine(gfx, x, cy, w, lineH, "Subtotal", currency + subtotal.ToString("N2"), false, XColor.FromArgb(35, 42, 52), XColors.White);
+            DrawTotalLine(gfx, x, cy, w, lineH, "Subtotal", currency + subtotal.ToString("N2"), false, Ink, XColors.White);
             cy += lineH;
-            DrawTotalLine(gfx, x, cy, w, lineH, "Tax / GST", currency + tax.ToString("N2"), false, XColor.FromArgb(35, 42, 52), XColors.White);
+            DrawTotalLine(gfx, x, cy, w, lineH, "Tax / GST", currency + tax.ToString("N2"), false, Ink, XColors.White);
             cy += lineH;
             if (discount > 0)
             {
-                DrawTotalLine(gfx, x, cy, w, lineH, "Discount", "−" + currency + discount.ToString("N2"), false, XColor.FromArgb(35, 42, 52), XColors.White);
+                DrawTotalLine(gfx, x, cy, w, lineH, "Discount", "−" + currency + discount.ToString("N2"), false, Ink, XColors.White);
                 cy += lineH;
             }
             DrawTotalLine(gfx, x, cy, w, lineH, "GRAND TOTAL", currency + total.ToString("N2"), true, XColors.White, accent);
