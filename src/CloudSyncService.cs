@@ -171,12 +171,12 @@ namespace Bill_Book_Auto_Calculate
                 try
                 {
                     var json      = JsonNode.Parse(File.ReadAllText(path));
-                    var idElement = json?["UserId"]?.ToString()
+                    var idText    = json?["UserId"]?.ToString()
                                   ?? json?["user_id"]?.ToString()
                                   ?? json?["id"]?.ToString()
                                   ?? json?["user"]?["id"]?.ToString();
 
-                    if (int.TryParse(idElement, out int id) && id > 0)
+                    if (int.TryParse(idText, out int id) && id > 0)
                     {
                         _cachedUserId = id;  // persist for rest of session
                         return _cachedUserId;
@@ -745,8 +745,8 @@ namespace Bill_Book_Auto_Calculate
                 {
                     if (b.ValueKind != JsonValueKind.Object) continue;
                     // Tolerant alias names for old/new API shapes.
-                    var num = GetStringAny(b, "bill_number", "billNumber", "invoice_number", "invoice_no", "bill_id", "billId", "invoice_id", "invoiceId");
-                    if (!string.IsNullOrWhiteSpace(num)) set.Add(num.Trim());
+                    var billNo = GetStringAny(b, "bill_number", "billNumber", "invoice_number", "invoice_no", "bill_id", "billId", "invoice_id", "invoiceId");
+                    if (!string.IsNullOrWhiteSpace(billNo)) set.Add(billNo.Trim());
                 }
 
                 LogSyncError($"Invoice status check succeeded: online_count={set.Count}; user_id={userId}.");
@@ -786,12 +786,12 @@ namespace Bill_Book_Auto_Calculate
             }
 
             // One snapshot of the amounts is used for both validation and payload.
-            decimal subtotal = (bill.SubTotal);
-            decimal tax = (bill.Tax);
-            decimal discount = (bill.Discount);
-            decimal total = (bill.GrandTotal);
-            decimal paid = (bill.PaidAmount);
-            decimal balance = (bill.BalanceDue);
+            decimal subtotal = bill.SubTotal;
+            decimal tax = bill.Tax;
+            decimal discount = bill.Discount;
+            decimal total = bill.GrandTotal;
+            decimal paid = bill.PaidAmount;
+            decimal balance = bill.BalanceDue;
             if (subtotal < 0m || tax < 0m || discount < 0m || total < 0m || paid < 0m || balance < 0m)
             {
                 LogSyncError($"Bill save rejected locally: negative amount. bill={bill.BillNumber}; subtotal={subtotal}; tax={tax}; discount={discount}; total={total}; paid={paid}; balance={balance}");
@@ -801,7 +801,6 @@ namespace Bill_Book_Auto_Calculate
             string billId = string.IsNullOrWhiteSpace(bill.BillNumber)
                 ? ("INV-" + DateTime.Now.ToString("yyyyMMddHHmmss") + "-" + Guid.NewGuid().ToString("N")).Substring(0, 26)
                 : bill.BillNumber.Trim();
-            string billNumber = billId;
 
             var localInventory = new List<ProductItem>();
             try
@@ -853,7 +852,7 @@ namespace Bill_Book_Auto_Calculate
                 user_id = userId,
                 email,
                 bill_number = billId,   // server uses bill_number as bill_id if supplied
-                bill_no = billNumber,
+                bill_no = billId,
                 bill_date = bill.BillDate == default ? DateTime.Now.ToString("yyyy-MM-dd") : bill.BillDate.ToString("yyyy-MM-dd"),
                 customer_name = customerName,
                 customer_contact = customerContact,
