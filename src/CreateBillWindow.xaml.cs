@@ -569,11 +569,11 @@ namespace Bill_Book_Auto_Calculate
 
                 // OnLoad decodes the image fully during EndInit, so the stream can be disposed
                 // when the method ends. Freeze lets the image be used from any thread.
-                using var keep = new MemoryStream(bytes);
+                using var qrStream = new MemoryStream(bytes);
                 var image = new BitmapImage();
                 image.BeginInit();
                 image.CacheOption = BitmapCacheOption.OnLoad;
-                image.StreamSource = keep;
+                image.StreamSource = qrStream;
                 image.EndInit();
                 image.Freeze();
 
@@ -1445,12 +1445,12 @@ namespace Bill_Book_Auto_Calculate
 
                 // An edited bill overwrites its original file. A new bill is named after its
                 // number, with invalid characters replaced.
-                string safeFileName = !string.IsNullOrEmpty(_editBillFilePath)
+                string billPath = !string.IsNullOrEmpty(_editBillFilePath)
                     ? _editBillFilePath
                     : Path.Combine(BillsFolder, SafeFileName(bill.BillNumber) + ".json");
 
                 File.WriteAllText(
-                    safeFileName,
+                    billPath,
                     JsonSerializer.Serialize(
                         bill,
                         new JsonSerializerOptions { WriteIndented = true }));
@@ -1940,10 +1940,10 @@ namespace Bill_Book_Auto_Calculate
                 decimal taxTotal = GetTotalTax(billable);
                 decimal total = billable + taxTotal;
                 decimal balance = total - paid;
-                string invoice = BillNumberBox?.Text ?? "Invoice";
-                string tempPath = Path.Combine(Path.GetTempPath(), $"Thermal_{SafeFileName(invoice)}_{size}.pdf");
+                string invoiceNo = BillNumberBox?.Text ?? "Invoice";
+                string tempPath = Path.Combine(Path.GetTempPath(), $"Thermal_{SafeFileName(invoiceNo)}_{size}.pdf");
 
-                InvoicePdfGenerator.GenerateThermal(tempPath, Business, invoice, InvoiceDatePicker?.SelectedDate ?? DateTime.Now,
+                InvoicePdfGenerator.GenerateThermal(tempPath, Business, invoiceNo, InvoiceDatePicker?.SelectedDate ?? DateTime.Now,
                     CustomerName?.Text ?? string.Empty, CustomerPhone?.Text ?? string.Empty, CustomerAddress?.Text ?? string.Empty,
                     validItems, subtotal, taxTotal, discount, total, paid, balance, size == "3inch" ? 80 : 58, TermsBox?.Text ?? string.Empty);
 

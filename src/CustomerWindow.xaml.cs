@@ -394,10 +394,10 @@ namespace Bill_Book_Auto_Calculate
             int newCount = AllCustomers.Count(c => c.CustomerType == "New");
             NewCustomersText.Text = $"{newCount} new customer(s)";
 
-            int regularOfficialCount = AllCustomers.Count(c => c.CustomerType == "Regular" || c.CustomerType == "VIP");
+            int regularOrVipCount = AllCustomers.Count(c => c.CustomerType == "Regular" || c.CustomerType == "VIP");
             int vipCount = AllCustomers.Count(c => c.CustomerType == "VIP");
-            RegularCustomersText.Text = regularOfficialCount.ToString();
-            VipCustomersSubText.Text = $"{vipCount} VIP · {regularOfficialCount - vipCount} Regular";
+            RegularCustomersText.Text = regularOrVipCount.ToString();
+            VipCustomersSubText.Text = $"{vipCount} VIP · {regularOrVipCount - vipCount} Regular";
 
             decimal totalSales = AllCustomers.Sum(c => c.TotalPurchases);
             // The en-IN culture is used so currency shows as rupees whatever the machine's culture

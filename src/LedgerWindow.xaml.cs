@@ -655,12 +655,12 @@ namespace Bill_Book_Auto_Calculate
             }
 
             // Start the running balance from the opening balance
-            decimal runningBal = filterByAccount && selectedAcc != null ? selectedAcc.OpeningBalance : Accounts.Sum(a => a.OpeningBalance);
+            decimal openingBalance = filterByAccount && selectedAcc != null ? selectedAcc.OpeningBalance : Accounts.Sum(a => a.OpeningBalance);
 
             // Sort ascending by date to calculate running balance correctly
             var ascStream = query.OrderBy(c => c.Date).ThenBy(c => c.EntryId).ToList();
             
-            decimal currentRunning = runningBal;
+            decimal currentRunning = openingBalance;
             foreach (var c in ascStream)
             {
                 // Each row's balance is the opening balance plus every earlier in-minus-out within
@@ -735,8 +735,8 @@ namespace Bill_Book_Auto_Calculate
                 case "This Quarter":
                     // This gives the first month of the calendar quarter. Example: in August,
                     // ((8-1)/3)*3+1 = 7, so the range starts on 1 July.
-                    int q = ((now.Month - 1) / 3) * 3 + 1;
-                    FromDatePicker.SelectedDate = new DateTime(now.Year, q, 1);
+                    int quarterStartMonth = ((now.Month - 1) / 3) * 3 + 1;
+                    FromDatePicker.SelectedDate = new DateTime(now.Year, quarterStartMonth, 1);
                     ToDatePicker.SelectedDate = now;
                     break;
                 case "This Financial Year":

@@ -77,9 +77,9 @@ namespace Bill_Book_Auto_Calculate
             }
         }
 
-        private void HandleClient(object obj)
+        private void HandleClient(object state)
         {
-            TcpClient client = (TcpClient)obj;
+            TcpClient client = (TcpClient)state;
             try
             {
                 NetworkStream stream = client.GetStream();
@@ -112,8 +112,8 @@ namespace Bill_Book_Auto_Calculate
                         _parentWindow.OnBarcodeScanned(barcode, "Scanner");
                     });
 
-                    string response = "<html><body><h2>✓ Barcode Scanned!</h2><p>Processing...</p><script>setTimeout(() => window.location='/', 1000);</script></body></html>";
-                    string httpResponse = $"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: {Encoding.UTF8.GetByteCount(response)}\r\n\r\n{response}";
+                    string html = "<html><body><h2>✓ Barcode Scanned!</h2><p>Processing...</p><script>setTimeout(() => window.location='/', 1000);</script></body></html>";
+                    string httpResponse = $"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: {Encoding.UTF8.GetByteCount(html)}\r\n\r\n{html}";
                     byte[] responseBytes = Encoding.UTF8.GetBytes(httpResponse);
                     stream.Write(responseBytes, 0, responseBytes.Length);
                 }

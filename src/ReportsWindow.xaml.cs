@@ -146,8 +146,8 @@ namespace Bill_Book_Auto_Calculate
                 case "This Quarter":
                     // Maps a month to the first month of its quarter. For example, August (8)
                     // gives (7/3)*3+1 = 7, which is July.
-                    int quarter = ((today.Month - 1) / 3) * 3 + 1;
-                    from = new DateTime(today.Year, quarter, 1);
+                    int quarterStartMonth = ((today.Month - 1) / 3) * 3 + 1;
+                    from = new DateTime(today.Year, quarterStartMonth, 1);
                     break;
                 case "This Year": from = new DateTime(today.Year, 1, 1); break;
                 case "All Time":
@@ -313,16 +313,16 @@ namespace Bill_Book_Auto_Calculate
             var customers = BuildCustomerRows().OrderByDescending(c => c.Billed).Take(5).ToList();
             // Bar lengths are scaled against the largest of the five, so the top entry always
             // fills its bar.
-            decimal topCustomer = customers.Count == 0 ? 0 : customers.Max(c => c.Billed);
+            decimal topCustomerBilled = customers.Count == 0 ? 0 : customers.Max(c => c.Billed);
             TopCustomersList.ItemsSource = customers.Select(c => new RankRow(c.Name, Money(c.Billed),
                 c.Invoices + " invoices · due " + Money(c.Due),
-                topCustomer > 0 ? (double)(c.Billed / topCustomer * 100) : 0, "#F76E0D")).ToList();
+                topCustomerBilled > 0 ? (double)(c.Billed / topCustomerBilled * 100) : 0, "#F76E0D")).ToList();
 
             var items = BuildItemRows().OrderByDescending(i => i.Revenue).Take(5).ToList();
-            decimal topItem = items.Count == 0 ? 0 : items.Max(i => i.Revenue);
+            decimal topItemRevenue = items.Count == 0 ? 0 : items.Max(i => i.Revenue);
             TopItemsList.ItemsSource = items.Select(i => new RankRow(i.Description, Money(i.Revenue),
                 "Qty " + i.Quantity.ToString("N2") + " · " + i.SharePct.ToString("N1") + "% of item revenue",
-                topItem > 0 ? (double)(i.Revenue / topItem * 100) : 0, "#10B981")).ToList();
+                topItemRevenue > 0 ? (double)(i.Revenue / topItemRevenue * 100) : 0, "#10B981")).ToList();
 
             var ageing = BuildAgeBuckets();
             AgeingRankList.ItemsSource = ageing.Select(a => new RankRow(a.Name, Money(a.Amount),
@@ -377,14 +377,14 @@ namespace Bill_Book_Auto_Calculate
             decimal max = Math.Max(1, months.Max(m => Math.Max(m.Billed, m.Paid)));
             double left = 16, bottom = height - 30, chartH = height - 48;
             TrendCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = left, Y1 = bottom, X2 = width - 8, Y2 = bottom, Stroke = new SolidColorBrush(Color.FromRgb(226, 232, 240)), StrokeThickness = 1 });
-            // Each month gets an equal slot of width. For example, at width 600: point =
+            // Each month gets an equal slot of width. For example, at width 600: slotWidth =
             // (600-16-16)/6 ≈ 94.7, barW = min(22, 25.6) = 22, and the first bar starts 18.9 into
             // its slot.
-            double point = (width - left - 16) / months.Count;
+            double slotWidth = (width - left - 16) / months.Count;
             for (int i = 0; i < months.Count; i++)
             {
                 var m = months[i];
-                double barW = Math.Min(22, point * 0.27), x = left + i * point + point * 0.2, h1 = (double)(m.Billed / max) * chartH, h2 = (double)(m.Paid / max) * chartH;
+                double barW = Math.Min(22, slotWidth * 0.27), x = left + i * slotWidth + slotWidth * 0.2, h1 = (double)(m.Billed / max) * chartH, h2 = (double)(m.Paid / max) * chartH;
                 TrendCanvas.Children.Add(new Rectangle { Width = barW, Height = Math.Max(1, h1), RadiusX = 3, RadiusY = 3, Fill = new SolidColorBrush(Color.FromRgb(247, 110, 13)), ToolTip = "Billed: " + Money(m.Billed), HorizontalAlignment = System.Windows.HorizontalAlignment.Left });
                 // The rectangle just added is the last child, so positioning goes through the
                 // collection index.
@@ -395,9 +395,9 @@ namespace Bill_Book_Auto_Calculate
                 // slot.
                 Canvas.SetLeft(TrendCanvas.Children[TrendCanvas.Children.Count - 1], x + barW + 3);
                 Canvas.SetTop(TrendCanvas.Children[TrendCanvas.Children.Count - 1], bottom - h2);
-                var label = new TextBlock { Text = m.Date.ToString("MMM yy"), FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), Width = point, TextAlignment = TextAlignment.Center };
+                var label = new TextBlock { Text = m.Date.ToString("MMM yy"), FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), Width = slotWidth, TextAlignment = TextAlignment.Center };
                 TrendCanvas.Children.Add(label);
-                Canvas.SetLeft(label, left + i * point);
+                Canvas.SetLeft(label, left + i * slotWidth);
                 Canvas.SetTop(label, bottom + 6);
             }
         }

@@ -640,7 +640,7 @@ namespace Bill_Book_Auto_Calculate
                 "basic" or "month" or "monthly" => "Monthly Plan",
                 "year" or "pro" or "yearly" => "Yearly Pro Plan",
                 "lifetime" => "Lifetime Enterprise Plan",
-                _ => string.IsNullOrWhiteSpace(planType) ? "Licensed Edition" : CultureInfoTitle(planType)
+                _ => string.IsNullOrWhiteSpace(planType) ? "Licensed Edition" : ToTitleCase(planType)
             };
 
             LicPlanTitle.Text = readablePlanName;
@@ -742,7 +742,7 @@ namespace Bill_Book_Auto_Calculate
             return key.Substring(0, 4) + "-••••-••••-" + key.Substring(key.Length - 4);
         }
 
-        private static string CultureInfoTitle(string text)
+        private static string ToTitleCase(string text)
         {
             return System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(text.ToLowerInvariant());
         }

@@ -1109,8 +1109,8 @@ public partial class PosBilling : Window
             }
             else if (received < grand && !isCreditPayment)
             {
-                var b = MessageBox.Show("Received amount is less than the bill total. Save with Balance Due?", "Partial Payment", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                if (b != MessageBoxResult.Yes) return;
+                var confirm = MessageBox.Show("Received amount is less than the bill total. Save with Balance Due?", "Partial Payment", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (confirm != MessageBoxResult.Yes) return;
             }
 
             // The file name comes from the tab's bill number. That number is set when the tab is
@@ -1248,8 +1248,8 @@ public partial class PosBilling : Window
                 }
             }
 
-            var c = CultureInfo.GetCultureInfo("en-IN");
-            PrintModalSubtext!.Text = $"POS Bill {bill.BillNumber} ({bill.GrandTotal.ToString("C2", c)}) saved to POS Database! Select print format:";
+            var culture = CultureInfo.GetCultureInfo("en-IN");
+            PrintModalSubtext!.Text = $"POS Bill {bill.BillNumber} ({bill.GrandTotal.ToString("C2", culture)}) saved to POS Database! Select print format:";
             PrintModalOverlay!.Visibility = Visibility.Visible;
         }
         catch (Exception ex)
