@@ -1054,7 +1054,7 @@ namespace Bill_Book_Auto_Calculate
             if (hit?.VisualHit == null)
                 return;
 
-            var cell = FindVisualParent<DataGridCell>(hit.VisualHit as DependencyObject);
+            var cell = FindVisualParent<DataGridCell>(hit.VisualHit);
 
             // A click on a cell that is already editing or read-only is left alone, so the Total
             // column and in-place editing behave normally.
@@ -1411,8 +1411,6 @@ namespace Bill_Book_Auto_Calculate
 
                 decimal grandTotal = billable + taxTotal;
 
-                bool wasEditing = !string.IsNullOrEmpty(_editBillFilePath);
-
                 string customerName = CustomerName?.Text?.Trim() ?? "";
                 if (customerName == "Customer Name") customerName = "";
 
@@ -1462,7 +1460,7 @@ namespace Bill_Book_Auto_Calculate
                 if (CloudSyncService.IsOnlineEnabled())
                 {
                     bool onlineSaved =
-                        await CloudSyncService.SaveOrUpdateBillOnlineAsync(bill, wasEditing);
+                        await CloudSyncService.SaveOrUpdateBillOnlineAsync(bill, isEditingExisting);
 
                     if (onlineSaved)
                     {

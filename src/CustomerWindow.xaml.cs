@@ -145,7 +145,7 @@ namespace Bill_Book_Auto_Calculate
                     {
                         return true;
                     }
-                    if (doc.RootElement.TryGetProperty("duplicate", out _)) return true;
+                    if (root.TryGetProperty("duplicate", out _)) return true;
                 }
             }
             return false;

@@ -48,9 +48,7 @@ namespace Bill_Book_Auto_Calculate
             layout.Y = DrawParties(layout, business, customerName, custPhone, custAddress, billNo, billDate, templateId, accent);
 
             // Columns: SL, Item, Qty, Rate, Amount
-            double[] ratios = templateId == 1
-                ? new double[] { 0.065, 0.465, 0.105, 0.145, 0.220 }
-                : new double[] { 0.065, 0.465, 0.105, 0.145, 0.220 };
+            double[] ratios = { 0.065, 0.465, 0.105, 0.145, 0.220 };
             string[] headers = new[] { "SL.", "ITEM DESCRIPTION", "QTY", "RATE", "AMOUNT" };
             double rowH = 25;
             double tableW = layout.W;
@@ -549,10 +547,10 @@ namespace Bill_Book_Auto_Calculate
 
             var doc = new PdfDocument();
             var page = doc.AddPage();
-            page.Width = (XUnit)XUnitPt.FromMillimeter(paperWidthMm >= 75 ? 80 : 58);
+            page.Width = pageWidth;
             // The height is at least 260 pt, with 90 pt of slack. Content that runs past the
             // estimate is drawn beyond the page edge.
-            page.Height = (XUnit)XUnitPt.FromPoint(Math.Max(260, margin * 2 + estimatedRows * lineH + 90));
+            page.Height = XUnitPt.FromPoint(Math.Max(260, margin * 2 + estimatedRows * lineH + 90));
             var gfx = XGraphics.FromPdfPage(page);
             // The Cursor is a struct captured by the local functions below. They all advance the
             // same c.y, so it must stay a local variable rather than being copied.

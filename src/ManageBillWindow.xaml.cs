@@ -733,13 +733,13 @@ namespace Bill_Book_Auto_Calculate
             y += 38;
 
             // Details Layout
-            gfx.DrawString($"Invoice No: " + vm.BillNumber, headerFont, XBrushes.Black, margin, y);
+            gfx.DrawString("Invoice No: " + vm.BillNumber, headerFont, XBrushes.Black, margin, y);
             gfx.DrawString($"Date: {vm.BillDate:dd/MM/yyyy}", headerFont, XBrushes.Black, margin + width - 140, y);
             y += 20;
 
-            gfx.DrawString($"Customer: " + vm.CustomerName, bodyFont, XBrushes.Black, margin, y);
+            gfx.DrawString("Customer: " + vm.CustomerName, bodyFont, XBrushes.Black, margin, y);
             if (!string.IsNullOrWhiteSpace(vm.CustomerPhone))
-                gfx.DrawString($"Phone: " + vm.CustomerPhone, bodyFont, XBrushes.Black, margin + width - 140, y);
+                gfx.DrawString("Phone: " + vm.CustomerPhone, bodyFont, XBrushes.Black, margin + width - 140, y);
             y += 22;
 
             // Items Table Header Background
