@@ -66,15 +66,15 @@ namespace Bill_Book_Auto_Calculate
 
             if (Directory.Exists(PosBillsFolder))
             {
-                foreach (var f in Directory.GetFiles(PosBillsFolder, "*.json"))
+                foreach (var filePath in Directory.GetFiles(PosBillsFolder, "*.json"))
                 {
                     try
                     {
                         // A file that fails to parse is skipped silently, so one corrupt bill
                         // never stops the rest of the list from loading.
-                        var d = JsonSerializer.Deserialize<BillData>(File.ReadAllText(f), _jsonOptions);
-                        if (d != null && !string.IsNullOrWhiteSpace(d.BillNumber))
-                            loaded[d.BillNumber] = new PosBillRowViewModel(d, f);
+                        var bill = JsonSerializer.Deserialize<BillData>(File.ReadAllText(filePath), _jsonOptions);
+                        if (bill != null && !string.IsNullOrWhiteSpace(bill.BillNumber))
+                            loaded[bill.BillNumber] = new PosBillRowViewModel(bill, filePath);
                     }
                     catch { }
                 }
@@ -87,17 +87,17 @@ namespace Bill_Book_Auto_Calculate
                     var list = JsonSerializer.Deserialize<List<BillData>>(File.ReadAllText(PosBillsDatabaseFile), _jsonOptions);
                     if (list != null)
                     {
-                        foreach (var d in list)
+                        foreach (var bill in list)
                         {
-                            if (d != null && !string.IsNullOrWhiteSpace(d.BillNumber))
+                            if (bill != null && !string.IsNullOrWhiteSpace(bill.BillNumber))
                             {
-                                if (!loaded.ContainsKey(d.BillNumber))
+                                if (!loaded.ContainsKey(bill.BillNumber))
                                 {
                                     // A bill found only in the database file has no file of its
                                     // own yet; this path is where its per-bill file would be, and
                                     // that path is what gets deleted later.
-                                    string path = Path.Combine(PosBillsFolder, SafeFileName(d.BillNumber) + ".json");
-                                    loaded[d.BillNumber] = new PosBillRowViewModel(d, path);
+                                    string path = Path.Combine(PosBillsFolder, SafeFileName(bill.BillNumber) + ".json");
+                                    loaded[bill.BillNumber] = new PosBillRowViewModel(bill, path);
                                 }
                             }
                         }
@@ -111,15 +111,15 @@ namespace Bill_Book_Auto_Calculate
             {
                 // Only files whose names start with "POS-" are taken from the shared Bills folder,
                 // so non-POS bills stored there never appear in this list.
-                foreach (var f in Directory.GetFiles(MainBillsFolder, "POS-*.json"))
+                foreach (var filePath in Directory.GetFiles(MainBillsFolder, "POS-*.json"))
                 {
                     try
                     {
-                        var d = JsonSerializer.Deserialize<BillData>(File.ReadAllText(f), _jsonOptions);
-                        if (d != null && !string.IsNullOrWhiteSpace(d.BillNumber))
+                        var bill = JsonSerializer.Deserialize<BillData>(File.ReadAllText(filePath), _jsonOptions);
+                        if (bill != null && !string.IsNullOrWhiteSpace(bill.BillNumber))
                         {
-                            if (!loaded.ContainsKey(d.BillNumber))
-                                loaded[d.BillNumber] = new PosBillRowViewModel(d, f);
+                            if (!loaded.ContainsKey(bill.BillNumber))
+                                loaded[bill.BillNumber] = new PosBillRowViewModel(bill, filePath);
                         }
                     }
                     catch { }
@@ -283,24 +283,24 @@ namespace Bill_Book_Auto_Calculate
             }
 
             var culture = System.Globalization.CultureInfo.GetCultureInfo("en-IN");
-            var d = selected.Source;
+            var bill = selected.Source;
 
-            DetailBillNoText.Text = d.BillNumber;
-            DetailDateText.Text = $"Date: {d.BillDate:dd MMM yyyy, hh:mm tt}";
+            DetailBillNoText.Text = bill.BillNumber;
+            DetailDateText.Text = $"Date: {bill.BillDate:dd MMM yyyy, hh:mm tt}";
             DetailCustomerText.Text = "Customer: " + selected.CustomerDisplay;
 
             // Status Badge
-            bool isPaid = d.BalanceDue <= 0;
+            bool isPaid = bill.BalanceDue <= 0;
             // The badge follows the same zero-or-less rule used for the Paid filter.
             DetailStatusBadge.Background = new SolidColorBrush(isPaid ? Color.FromRgb(220, 252, 231) : Color.FromRgb(254, 226, 226));
             DetailStatusText.Foreground = new SolidColorBrush(isPaid ? Color.FromRgb(22, 101, 52) : Color.FromRgb(185, 28, 28));
             DetailStatusText.Text = isPaid ? "PAID" : "BALANCE DUE";
 
-            DetailItemsGrid.ItemsSource = d.Items;
-            DetailSubtotalText.Text = d.SubTotal.ToString("C2", culture);
-            DetailDiscountTaxText.Text = "-" + d.Discount.ToString("C2", culture) + " / +" + d.Tax.ToString("C2", culture);
-            DetailGrandTotalText.Text = d.GrandTotal.ToString("C2", culture);
-            DetailPaidBalanceText.Text = "Paid: " + d.PaidAmount.ToString("C2", culture) + "  |  Due: " + d.BalanceDue.ToString("C2", culture);
+            DetailItemsGrid.ItemsSource = bill.Items;
+            DetailSubtotalText.Text = bill.SubTotal.ToString("C2", culture);
+            DetailDiscountTaxText.Text = "-" + bill.Discount.ToString("C2", culture) + " / +" + bill.Tax.ToString("C2", culture);
+            DetailGrandTotalText.Text = bill.GrandTotal.ToString("C2", culture);
+            DetailPaidBalanceText.Text = "Paid: " + bill.PaidAmount.ToString("C2", culture) + "  |  Due: " + bill.BalanceDue.ToString("C2", culture);
         }
 
         private void ClearInspector()
@@ -321,14 +321,14 @@ namespace Bill_Book_Auto_Calculate
         /// </summary>
         private void Reprint2Inch_Click(object sender, RoutedEventArgs e)
         {
-            if (PosBillsGrid.SelectedItem is PosBillRowViewModel v)
-                PrintThermalReceiptDirect(v.Source, 58);
+            if (PosBillsGrid.SelectedItem is PosBillRowViewModel row)
+                PrintThermalReceiptDirect(row.Source, 58);
         }
 
         private void Reprint3Inch_Click(object sender, RoutedEventArgs e)
         {
-            if (PosBillsGrid.SelectedItem is PosBillRowViewModel v)
-                PrintThermalReceiptDirect(v.Source, 80);
+            if (PosBillsGrid.SelectedItem is PosBillRowViewModel row)
+                PrintThermalReceiptDirect(row.Source, 80);
         }
 
         private void PrintThermalReceiptDirect(BillData bill, int paperWidthMm)
@@ -386,20 +386,20 @@ namespace Bill_Book_Auto_Calculate
                 { Margin = new Thickness(0, 2, 0, 2) });
                 AddSeparator();
 
-                var t = new Table { CellSpacing = 0, Margin = new Thickness(0) };
+                var table = new Table { CellSpacing = 0, Margin = new Thickness(0) };
                 // Subtracts the left and right page padding (10+10 or 6+6) so the three columns,
                 // at 52/16/32 percent, fill exactly the printable width.
                 double avail = pageWidth - (paperWidthMm >= 75 ? 20 : 12);
-                t.Columns.Add(new TableColumn { Width = new GridLength(avail * 0.52) });
-                t.Columns.Add(new TableColumn { Width = new GridLength(avail * 0.16) });
-                t.Columns.Add(new TableColumn { Width = new GridLength(avail * 0.32) });
+                table.Columns.Add(new TableColumn { Width = new GridLength(avail * 0.52) });
+                table.Columns.Add(new TableColumn { Width = new GridLength(avail * 0.16) });
+                table.Columns.Add(new TableColumn { Width = new GridLength(avail * 0.32) });
 
-                var tg = new TableRowGroup();
-                var hr = new TableRow();
-                hr.Cells.Add(new TableCell(new Paragraph(new Run("ITEM")) { Margin = new Thickness(0) }) { FontWeight = FontWeights.Bold });
-                hr.Cells.Add(new TableCell(new Paragraph(new Run("QTY")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
-                hr.Cells.Add(new TableCell(new Paragraph(new Run("AMT")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
-                tg.Rows.Add(hr);
+                var rowGroup = new TableRowGroup();
+                var headerRow = new TableRow();
+                headerRow.Cells.Add(new TableCell(new Paragraph(new Run("ITEM")) { Margin = new Thickness(0) }) { FontWeight = FontWeights.Bold });
+                headerRow.Cells.Add(new TableCell(new Paragraph(new Run("QTY")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
+                headerRow.Cells.Add(new TableCell(new Paragraph(new Run("AMT")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
+                rowGroup.Rows.Add(headerRow);
 
                 if (bill.Items != null)
                 {
@@ -409,12 +409,12 @@ namespace Bill_Book_Auto_Calculate
                         row.Cells.Add(new TableCell(new Paragraph(new Run(it.Description)) { Margin = new Thickness(0, 2, 2, 2) }));
                         row.Cells.Add(new TableCell(new Paragraph(new Run(it.Quantity.ToString("0.##"))) { Margin = new Thickness(0, 2, 0, 2), TextAlignment = TextAlignment.Right }));
                         row.Cells.Add(new TableCell(new Paragraph(new Run(it.Total.ToString("0.00"))) { Margin = new Thickness(0, 2, 0, 2), TextAlignment = TextAlignment.Right }));
-                        tg.Rows.Add(row);
+                        rowGroup.Rows.Add(row);
                     }
                 }
 
-                t.RowGroups.Add(tg);
-                doc.Blocks.Add(t);
+                table.RowGroups.Add(rowGroup);
+                doc.Blocks.Add(table);
                 AddSeparator();
 
                 var totalsPara = new Paragraph { TextAlignment = TextAlignment.Right, Margin = new Thickness(0, 2, 0, 2) };
@@ -468,10 +468,10 @@ namespace Bill_Book_Auto_Calculate
 
         private void ReprintA4_Click(object sender, RoutedEventArgs e)
         {
-            if (!(PosBillsGrid.SelectedItem is PosBillRowViewModel v)) return;
+            if (!(PosBillsGrid.SelectedItem is PosBillRowViewModel row)) return;
             try
             {
-                var bill = v.Source;
+                var bill = row.Source;
                 // The file name repeats per bill number, so a reprint overwrites the earlier temp
                 // PDF for the same bill.
                 string tempFile = Path.Combine(Path.GetTempPath(), "POS_Invoice_" + SafeFileName(bill.BillNumber) + ".pdf");
@@ -491,8 +491,8 @@ namespace Bill_Book_Auto_Calculate
 
         private void EditInPos_Click(object sender, RoutedEventArgs e)
         {
-            if (!(PosBillsGrid.SelectedItem is PosBillRowViewModel v)) return;
-            var billingWin = new PosBilling(v.Source);
+            if (!(PosBillsGrid.SelectedItem is PosBillRowViewModel row)) return;
+            var billingWin = new PosBilling(row.Source);
             // MainWindow is reassigned before this window closes, so the application keeps a main
             // window while the switch happens.
             Application.Current.MainWindow = billingWin;
@@ -502,9 +502,9 @@ namespace Bill_Book_Auto_Calculate
 
         private void MarkBalancePaid_Click(object sender, RoutedEventArgs e)
         {
-            if (!(PosBillsGrid.SelectedItem is PosBillRowViewModel v)) return;
+            if (!(PosBillsGrid.SelectedItem is PosBillRowViewModel row)) return;
 
-            if (v.BalanceDue <= 0)
+            if (row.BalanceDue <= 0)
             {
                 MessageBox.Show("This bill is already fully paid.", "Already Paid", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -513,11 +513,11 @@ namespace Bill_Book_Auto_Calculate
             // Paying marks the full grand total as paid. The list is then reloaded from disk so
             // the row, the totals and the filters reflect the saved values, also after a failed
             // write.
-            v.Source.PaidAmount = v.Source.GrandTotal;
-            v.Source.BalanceDue = 0;
+            row.Source.PaidAmount = row.Source.GrandTotal;
+            row.Source.BalanceDue = 0;
             try
             {
-                SaveUpdatedBillEverywhere(v.Source);
+                SaveUpdatedBillEverywhere(row.Source);
             }
             catch (Exception ex)
             {
@@ -526,7 +526,7 @@ namespace Bill_Book_Auto_Calculate
                 return;
             }
             LoadAllPosBills();
-            MessageBox.Show($"Bill {v.BillNumber} marked as fully paid.", "Updated", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show($"Bill {row.BillNumber} marked as fully paid.", "Updated", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private async void DeletePosBill_Click(object sender, RoutedEventArgs e)
@@ -625,9 +625,9 @@ namespace Bill_Book_Auto_Calculate
 
             var sb = new StringBuilder();
             sb.AppendLine("Bill Number,Date,Customer Name,Phone,Items Count,Subtotal,Discount,Tax,Grand Total,Paid Amount,Balance Due,Status");
-            foreach (var b in _filteredBills)
+            foreach (var row in _filteredBills)
             {
-                sb.AppendLine($"\"{b.BillNumber.Replace("\"", "\"\"")}\",\"{b.BillDate:yyyy-MM-dd HH:mm}\",\"{b.CustomerName.Replace("\"", "\"\"")}\",\"{b.CustomerPhone.Replace("\"", "\"\"")}\",{b.ItemCount},{b.Source.SubTotal:0.00},{b.Source.Discount:0.00},{b.Source.Tax:0.00},{b.GrandTotal:0.00},{b.PaidAmount:0.00},{b.BalanceDue:0.00},\"{b.PaymentStatus}\"");
+                sb.AppendLine($"\"{row.BillNumber.Replace("\"", "\"\"")}\",\"{row.BillDate:yyyy-MM-dd HH:mm}\",\"{row.CustomerName.Replace("\"", "\"\"")}\",\"{row.CustomerPhone.Replace("\"", "\"\"")}\",{row.ItemCount},{row.Source.SubTotal:0.00},{row.Source.Discount:0.00},{row.Source.Tax:0.00},{row.GrandTotal:0.00},{row.PaidAmount:0.00},{row.BalanceDue:0.00},\"{row.PaymentStatus}\"");
             }
 
             try

@@ -981,15 +981,15 @@ public partial class PosBilling : Window
 
     private void CustomerModalSearch_TextChanged(object sender, TextChangedEventArgs e)
     {
-        string q = (CustomerModalSearchBox.Text ?? "").Trim();
-        if (string.IsNullOrWhiteSpace(q))
+        string query = (CustomerModalSearchBox.Text ?? "").Trim();
+        if (string.IsNullOrWhiteSpace(query))
         {
             CustomerModalList.ItemsSource = _allCustomers;
         }
         else
         {
             CustomerModalList.ItemsSource = _allCustomers.Where(c =>
-                Contains(c.Name, q) || Contains(c.Phone, q) || Contains(c.Address, q)).ToList();
+                Contains(c.Name, query) || Contains(c.Phone, query) || Contains(c.Address, query)).ToList();
         }
     }
 
@@ -1409,22 +1409,22 @@ public partial class PosBilling : Window
             table.Columns.Add(new TableColumn { Width = new GridLength(tableTextWidth * 0.16) });
             table.Columns.Add(new TableColumn { Width = new GridLength(tableTextWidth * 0.32) });
 
-            var rowG = new TableRowGroup();
-            var hr = new TableRow();
-            hr.Cells.Add(new TableCell(new Paragraph(new Run("ITEM")) { Margin = new Thickness(0) }) { FontWeight = FontWeights.Bold });
-            hr.Cells.Add(new TableCell(new Paragraph(new Run("QTY")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
-            hr.Cells.Add(new TableCell(new Paragraph(new Run("AMT")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
-            rowG.Rows.Add(hr);
+            var rowGroup = new TableRowGroup();
+            var headerRow = new TableRow();
+            headerRow.Cells.Add(new TableCell(new Paragraph(new Run("ITEM")) { Margin = new Thickness(0) }) { FontWeight = FontWeights.Bold });
+            headerRow.Cells.Add(new TableCell(new Paragraph(new Run("QTY")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
+            headerRow.Cells.Add(new TableCell(new Paragraph(new Run("AMT")) { Margin = new Thickness(0), TextAlignment = TextAlignment.Right }) { FontWeight = FontWeights.Bold });
+            rowGroup.Rows.Add(headerRow);
 
             foreach (var item in bill.Items)
             {
-                var tr = new TableRow();
-                tr.Cells.Add(new TableCell(new Paragraph(new Run(item.Description)) { Margin = new Thickness(0, 2, 2, 2) }));
-                tr.Cells.Add(new TableCell(new Paragraph(new Run(item.Quantity.ToString("0.##"))) { Margin = new Thickness(0, 2, 0, 2), TextAlignment = TextAlignment.Right }));
-                tr.Cells.Add(new TableCell(new Paragraph(new Run(item.Total.ToString("0.00"))) { Margin = new Thickness(0, 2, 0, 2), TextAlignment = TextAlignment.Right }));
-                rowG.Rows.Add(tr);
+                var row = new TableRow();
+                row.Cells.Add(new TableCell(new Paragraph(new Run(item.Description)) { Margin = new Thickness(0, 2, 2, 2) }));
+                row.Cells.Add(new TableCell(new Paragraph(new Run(item.Quantity.ToString("0.##"))) { Margin = new Thickness(0, 2, 0, 2), TextAlignment = TextAlignment.Right }));
+                row.Cells.Add(new TableCell(new Paragraph(new Run(item.Total.ToString("0.00"))) { Margin = new Thickness(0, 2, 0, 2), TextAlignment = TextAlignment.Right }));
+                rowGroup.Rows.Add(row);
             }
-            table.RowGroups.Add(rowG);
+            table.RowGroups.Add(rowGroup);
             doc.Blocks.Add(table);
 
             AddDivider();
@@ -1491,9 +1491,9 @@ public partial class PosBilling : Window
         try
         {
             using var server = new System.Printing.LocalPrintServer();
-            foreach (var q in server.GetPrintQueues())
+            foreach (var queue in server.GetPrintQueues())
             {
-                SetPrinterNameCombo.Items.Add(q.Name);
+                SetPrinterNameCombo.Items.Add(queue.Name);
             }
         }
         catch { }
