@@ -129,11 +129,11 @@ namespace Bill_Book_Auto_Calculate
             Accent = BrushFrom(accent);
         }
 
-        private static Brush BrushFrom(string c)
+        private static Brush BrushFrom(string color)
         {
             // Throws if the string is not a colour BrushConverter understands, so accent values
             // must be valid colour text such as "#047857".
-            return (Brush)new System.Windows.Media.BrushConverter().ConvertFromString(c)!;
+            return (Brush)new System.Windows.Media.BrushConverter().ConvertFromString(color)!;
         }
     }
 

@@ -741,11 +741,11 @@ namespace Bill_Book_Auto_Calculate
                 }
 
                 var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var b in billsArray.EnumerateArray())
+                foreach (var remoteBill in billsArray.EnumerateArray())
                 {
-                    if (b.ValueKind != JsonValueKind.Object) continue;
+                    if (remoteBill.ValueKind != JsonValueKind.Object) continue;
                     // Tolerant alias names for old/new API shapes.
-                    var billNo = GetStringAny(b, "bill_number", "billNumber", "invoice_number", "invoice_no", "bill_id", "billId", "invoice_id", "invoiceId");
+                    var billNo = GetStringAny(remoteBill, "bill_number", "billNumber", "invoice_number", "invoice_no", "bill_id", "billId", "invoice_id", "invoiceId");
                     if (!string.IsNullOrWhiteSpace(billNo)) set.Add(billNo.Trim());
                 }
 

@@ -677,24 +677,24 @@ namespace Bill_Book_Auto_Calculate
             {
                 bool changed = false;
 
-                foreach (var oc in onlineCustomers)
+                foreach (var onlineCustomer in onlineCustomers)
                 {
-                    if (string.IsNullOrWhiteSpace(oc.Name)) continue;
+                    if (string.IsNullOrWhiteSpace(onlineCustomer.Name)) continue;
 
                     // Online customers are matched by name, or by phone when they have one. An
                     // existing customer only gains a phone number if it had none. Address is never
                     // taken from online data.
                     var existing = AllCustomers.FirstOrDefault(c =>
-                        string.Equals(c.Name, oc.Name, StringComparison.OrdinalIgnoreCase) ||
-                        (!string.IsNullOrWhiteSpace(oc.Phone) &&
-                         string.Equals(c.Phone, oc.Phone, StringComparison.OrdinalIgnoreCase)));
+                        string.Equals(c.Name, onlineCustomer.Name, StringComparison.OrdinalIgnoreCase) ||
+                        (!string.IsNullOrWhiteSpace(onlineCustomer.Phone) &&
+                         string.Equals(c.Phone, onlineCustomer.Phone, StringComparison.OrdinalIgnoreCase)));
 
                     if (existing == null)
                     {
                         var newCustomer = new CustomerInfo
                         {
-                            Name = oc.Name,
-                            Phone = oc.Phone ?? "",
+                            Name = onlineCustomer.Name,
+                            Phone = onlineCustomer.Phone ?? "",
                             Address = ""
                         };
 
@@ -703,9 +703,9 @@ namespace Bill_Book_Auto_Calculate
                         changed = true;
                     }
                     else if (string.IsNullOrWhiteSpace(existing.Phone) &&
-                             !string.IsNullOrWhiteSpace(oc.Phone))
+                             !string.IsNullOrWhiteSpace(onlineCustomer.Phone))
                     {
-                        existing.Phone = oc.Phone;
+                        existing.Phone = onlineCustomer.Phone;
                         changed = true;
                     }
                 }
@@ -1624,35 +1624,35 @@ namespace Bill_Book_Auto_Calculate
 
             Dispatcher.Invoke(() =>
             {
-                foreach (var oi in onlineItems)
+                foreach (var onlineItem in onlineItems)
                 {
                     // An online item matches a local one by id, barcode or name, in that order.
                     // Server price and stock overwrite local values, and Mrp is set to the same
                     // price.
                     var existing = AllProducts.FirstOrDefault(p =>
-                        p.Id == oi.Id ||
-                        (!string.IsNullOrWhiteSpace(oi.Barcode) && string.Equals(p.Barcode, oi.Barcode, StringComparison.OrdinalIgnoreCase)) ||
-                        string.Equals(p.Name, oi.Name, StringComparison.OrdinalIgnoreCase));
+                        p.Id == onlineItem.Id ||
+                        (!string.IsNullOrWhiteSpace(onlineItem.Barcode) && string.Equals(p.Barcode, onlineItem.Barcode, StringComparison.OrdinalIgnoreCase)) ||
+                        string.Equals(p.Name, onlineItem.Name, StringComparison.OrdinalIgnoreCase));
 
                     if (existing != null)
                     {
-                        existing.Id = oi.Id;
-                        existing.Price = oi.Price;
-                        existing.Mrp = oi.Price;
-                        existing.Stock = oi.Stock;
-                        if (!string.IsNullOrWhiteSpace(oi.Barcode))
-                            existing.Barcode = oi.Barcode;
+                        existing.Id = onlineItem.Id;
+                        existing.Price = onlineItem.Price;
+                        existing.Mrp = onlineItem.Price;
+                        existing.Stock = onlineItem.Stock;
+                        if (!string.IsNullOrWhiteSpace(onlineItem.Barcode))
+                            existing.Barcode = onlineItem.Barcode;
                     }
                     else
                     {
                         var newItem = new ProductItem
                         {
-                            Id = oi.Id,
-                            Name = oi.Name,
-                            Barcode = oi.Barcode,
-                            Price = oi.Price,
-                            Mrp = oi.Price,
-                            Stock = oi.Stock
+                            Id = onlineItem.Id,
+                            Name = onlineItem.Name,
+                            Barcode = onlineItem.Barcode,
+                            Price = onlineItem.Price,
+                            Mrp = onlineItem.Price,
+                            Stock = onlineItem.Stock
                         };
                         AllProducts.Add(newItem);
                     }

@@ -140,8 +140,8 @@ namespace Bill_Book_Auto_Calculate
                 // Replies that are not JSON objects are ignored and the next endpoint is tried.
                 if (root.ValueKind == JsonValueKind.Object)
                 {
-                    if (root.TryGetProperty("success", out var s) &&
-                        (s.ValueKind == JsonValueKind.True || (s.ValueKind == JsonValueKind.String && s.GetString() == "1")))
+                    if (root.TryGetProperty("success", out var success) &&
+                        (success.ValueKind == JsonValueKind.True || (success.ValueKind == JsonValueKind.String && success.GetString() == "1")))
                     {
                         return true;
                     }
@@ -202,9 +202,9 @@ namespace Bill_Book_Auto_Calculate
                 {
                     // A local customer is pushed only when no remote entry matches by trimmed name
                     // or by trimmed phone. Unnamed locals are never pushed.
-                    bool existsOnline = remoteCustomers.Any(h => 
-                        string.Equals(h.Name?.Trim(), local.Name?.Trim(), StringComparison.OrdinalIgnoreCase) ||
-                        (!string.IsNullOrWhiteSpace(h.Phone) && !string.IsNullOrWhiteSpace(local.Phone) && string.Equals(h.Phone.Trim(), local.Phone.Trim(), StringComparison.OrdinalIgnoreCase)));
+                    bool existsOnline = remoteCustomers.Any(remote => 
+                        string.Equals(remote.Name?.Trim(), local.Name?.Trim(), StringComparison.OrdinalIgnoreCase) ||
+                        (!string.IsNullOrWhiteSpace(remote.Phone) && !string.IsNullOrWhiteSpace(local.Phone) && string.Equals(remote.Phone.Trim(), local.Phone.Trim(), StringComparison.OrdinalIgnoreCase)));
                     
                     if (!existsOnline && !string.IsNullOrWhiteSpace(local.Name))
                     {

@@ -25,6 +25,6 @@ namespace Bill_Book_Auto_Calculate
         /// The setters shown never call this, so bindings are only told of a change when something
         /// calls it.
         /// </summary>
-        protected void OnPropertyChanged(string p) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }

@@ -104,11 +104,11 @@ namespace Bill_Book_Auto_Calculate
         private void LoadAccounts()
         {
             Directory.CreateDirectory(AppDataFolder);
-            List<LedgerAccount>? list = null;
+            List<LedgerAccount>? loadedAccounts = null;
             
             if (File.Exists(AccountsFile))
             {
-                try { list = JsonSerializer.Deserialize<List<LedgerAccount>>(File.ReadAllText(AccountsFile)); }
+                try { loadedAccounts = JsonSerializer.Deserialize<List<LedgerAccount>>(File.ReadAllText(AccountsFile)); }
                 catch (JsonException)
                 {
                     // As in the inventory, a file that is not valid JSON is kept in a timestamped
@@ -128,23 +128,23 @@ namespace Bill_Book_Auto_Calculate
             // A missing, malformed or empty file is replaced with the three default accounts,
             // which are written back to disk. Because of this the window never starts with no
             // accounts.
-            if (list == null || list.Count == 0)
+            if (loadedAccounts == null || loadedAccounts.Count == 0)
             {
                 // Standard defaults
-                list = new List<LedgerAccount>
+                loadedAccounts = new List<LedgerAccount>
                 {
                     new LedgerAccount { Id = "ACC_CASH", Name = "Cash in Hand", Type = "Cash", OpeningBalance = 0m },
                     new LedgerAccount { Id = "ACC_BANK", Name = "Main Bank Account", Type = "Bank Account", OpeningBalance = 0m },
                     new LedgerAccount { Id = "ACC_UPI", Name = "UPI / Merchant Wallet", Type = "UPI / Wallet", OpeningBalance = 0m }
                 };
-                SaveAccountsToDisk(list);
+                SaveAccountsToDisk(loadedAccounts);
             }
 
             // Preserve user selection if possible
             string selectedId = (AccountSwitcherCombo.SelectedItem as LedgerAccount)?.Id ?? "ALL";
 
             Accounts.Clear();
-            foreach (var a in list) Accounts.Add(a);
+            foreach (var a in loadedAccounts) Accounts.Add(a);
 
             RebuildAccountSwitcher(selectedId);
 
@@ -152,12 +152,12 @@ namespace Bill_Book_Auto_Calculate
             if (PayAccountCombo.SelectedIndex < 0 && Accounts.Count > 0) PayAccountCombo.SelectedIndex = 0;
         }
 
-        private void SaveAccountsToDisk(IEnumerable<LedgerAccount> list)
+        private void SaveAccountsToDisk(IEnumerable<LedgerAccount> accountsToSave)
         {
             try
             {
                 Directory.CreateDirectory(AppDataFolder);
-                var json = JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true });
+                var json = JsonSerializer.Serialize(accountsToSave, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(AccountsFile, json);
             }
             catch { }

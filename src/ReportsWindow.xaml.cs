@@ -384,17 +384,17 @@ namespace Bill_Book_Auto_Calculate
             for (int i = 0; i < months.Count; i++)
             {
                 var m = months[i];
-                double barW = Math.Min(22, slotWidth * 0.27), x = left + i * slotWidth + slotWidth * 0.2, h1 = (double)(m.Billed / max) * chartH, h2 = (double)(m.Paid / max) * chartH;
-                TrendCanvas.Children.Add(new Rectangle { Width = barW, Height = Math.Max(1, h1), RadiusX = 3, RadiusY = 3, Fill = new SolidColorBrush(Color.FromRgb(247, 110, 13)), ToolTip = "Billed: " + Money(m.Billed), HorizontalAlignment = System.Windows.HorizontalAlignment.Left });
+                double barW = Math.Min(22, slotWidth * 0.27), x = left + i * slotWidth + slotWidth * 0.2, billedH = (double)(m.Billed / max) * chartH, paidH = (double)(m.Paid / max) * chartH;
+                TrendCanvas.Children.Add(new Rectangle { Width = barW, Height = Math.Max(1, billedH), RadiusX = 3, RadiusY = 3, Fill = new SolidColorBrush(Color.FromRgb(247, 110, 13)), ToolTip = "Billed: " + Money(m.Billed), HorizontalAlignment = System.Windows.HorizontalAlignment.Left });
                 // The rectangle just added is the last child, so positioning goes through the
                 // collection index.
                 Canvas.SetLeft(TrendCanvas.Children[TrendCanvas.Children.Count - 1], x);
-                Canvas.SetTop(TrendCanvas.Children[TrendCanvas.Children.Count - 1], bottom - h1);
-                TrendCanvas.Children.Add(new Rectangle { Width = barW, Height = Math.Max(1, h2), RadiusX = 3, RadiusY = 3, Fill = new SolidColorBrush(Color.FromRgb(16, 185, 129)), ToolTip = "Collected: " + Money(m.Paid) });
+                Canvas.SetTop(TrendCanvas.Children[TrendCanvas.Children.Count - 1], bottom - billedH);
+                TrendCanvas.Children.Add(new Rectangle { Width = barW, Height = Math.Max(1, paidH), RadiusX = 3, RadiusY = 3, Fill = new SolidColorBrush(Color.FromRgb(16, 185, 129)), ToolTip = "Collected: " + Money(m.Paid) });
                 // The collected bar sits 3 units to the right of the billed bar within the same
                 // slot.
                 Canvas.SetLeft(TrendCanvas.Children[TrendCanvas.Children.Count - 1], x + barW + 3);
-                Canvas.SetTop(TrendCanvas.Children[TrendCanvas.Children.Count - 1], bottom - h2);
+                Canvas.SetTop(TrendCanvas.Children[TrendCanvas.Children.Count - 1], bottom - paidH);
                 var label = new TextBlock { Text = m.Date.ToString("MMM yy"), FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)), Width = slotWidth, TextAlignment = TextAlignment.Center };
                 TrendCanvas.Children.Add(label);
                 Canvas.SetLeft(label, left + i * slotWidth);
