@@ -732,10 +732,9 @@ namespace Bill_Book_Auto_Calculate
             var sb = new StringBuilder();
             sb.AppendLine("Name,Phone,GSTIN,Email,Tier,Total Bills,Total Purchases,Balance Due,Last Purchase,Address,Notes");
             // Embedded quotes are doubled, so each text field stays one quoted cell.
-            static string Q(string? v) => (v ?? "").Replace("\"", "\"\"");
             foreach (var c in AllCustomers.OrderBy(x => x.Name))
             {
-                sb.AppendLine($"\"{Q(c.Name)}\",\"{Q(c.Phone)}\",\"{Q(c.Gstin)}\",\"{Q(c.Email)}\",\"{Q(c.CustomerType)}\",{c.BillCount},{c.TotalPurchases:0.00},{c.BalanceDue:0.00},\"{c.LastPurchaseDateDisplay}\",\"{Q(c.Address)}\",\"{Q(c.Notes)}\"");
+                sb.AppendLine($"\"{LedgerWindow.EscapeCsv(c.Name)}\",\"{LedgerWindow.EscapeCsv(c.Phone)}\",\"{LedgerWindow.EscapeCsv(c.Gstin)}\",\"{LedgerWindow.EscapeCsv(c.Email)}\",\"{LedgerWindow.EscapeCsv(c.CustomerType)}\",{c.BillCount},{c.TotalPurchases:0.00},{c.BalanceDue:0.00},\"{c.LastPurchaseDateDisplay}\",\"{LedgerWindow.EscapeCsv(c.Address)}\",\"{LedgerWindow.EscapeCsv(c.Notes)}\"");
             }
 
             // Written as UTF-8 so the rupee sign and non-ASCII names survive.

@@ -1140,10 +1140,9 @@ namespace Bill_Book_Auto_Calculate
             sb.AppendLine("Item Name,Category,Item Code,Barcode,Unit,MRP,Selling Price,Purchase Cost,Stock Qty,Stock Value,Low Stock Threshold");
             // Text fields are wrapped in quotes with embedded quotes doubled, and numbers are
             // written with two decimals.
-            static string Q(string? v) => (v ?? "").Replace("\"", "\"\"");
             foreach (var p in AllProducts.OrderBy(x => x.Name))
             {
-                sb.AppendLine($"\"{Q(p.Name)}\",\"{Q(p.CategoryDisplay)}\",\"{Q(p.ItemCodeDisplay)}\",\"{Q(p.Barcode)}\",\"{Q(p.Unit)}\",{p.Mrp:0.00},{p.Price:0.00},{p.CostPrice:0.00},{p.Stock},{p.StockValue:0.00},{p.LowStockThreshold}");
+                sb.AppendLine($"\"{LedgerWindow.EscapeCsv(p.Name)}\",\"{LedgerWindow.EscapeCsv(p.CategoryDisplay)}\",\"{LedgerWindow.EscapeCsv(p.ItemCodeDisplay)}\",\"{LedgerWindow.EscapeCsv(p.Barcode)}\",\"{LedgerWindow.EscapeCsv(p.Unit)}\",{p.Mrp:0.00},{p.Price:0.00},{p.CostPrice:0.00},{p.Stock},{p.StockValue:0.00},{p.LowStockThreshold}");
             }
             // UTF-8 is chosen explicitly so that symbols such as ₹ in names survive.
             try

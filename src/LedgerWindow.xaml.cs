@@ -1246,7 +1246,7 @@ namespace Bill_Book_Auto_Calculate
         /// Only embedded quotes are doubled. The caller wraps each field in quotes, which keeps
         /// commas and line breaks inside a single cell.
         /// </summary>
-        private static string EscapeCsv(string val) => (val ?? "").Replace("\"", "\"\"");
+        internal static string EscapeCsv(string? val) => (val ?? "").Replace("\"", "\"\"");
 
         private void GenerateLedgerPdf(string filePath)
         {

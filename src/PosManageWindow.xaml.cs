@@ -627,7 +627,7 @@ namespace Bill_Book_Auto_Calculate
             sb.AppendLine("Bill Number,Date,Customer Name,Phone,Items Count,Subtotal,Discount,Tax,Grand Total,Paid Amount,Balance Due,Status");
             foreach (var row in _filteredBills)
             {
-                sb.AppendLine($"\"{row.BillNumber.Replace("\"", "\"\"")}\",\"{row.BillDate:yyyy-MM-dd HH:mm}\",\"{row.CustomerName.Replace("\"", "\"\"")}\",\"{row.CustomerPhone.Replace("\"", "\"\"")}\",{row.ItemCount},{row.Source.SubTotal:0.00},{row.Source.Discount:0.00},{row.Source.Tax:0.00},{row.GrandTotal:0.00},{row.PaidAmount:0.00},{row.BalanceDue:0.00},\"{row.PaymentStatus}\"");
+                sb.AppendLine($"\"{LedgerWindow.EscapeCsv(row.BillNumber)}\",\"{row.BillDate:yyyy-MM-dd HH:mm}\",\"{LedgerWindow.EscapeCsv(row.CustomerName)}\",\"{LedgerWindow.EscapeCsv(row.CustomerPhone)}\",{row.ItemCount},{row.Source.SubTotal:0.00},{row.Source.Discount:0.00},{row.Source.Tax:0.00},{row.GrandTotal:0.00},{row.PaidAmount:0.00},{row.BalanceDue:0.00},\"{row.PaymentStatus}\"");
             }
 
             try
